@@ -256,7 +256,7 @@ namespace QUANOTRA
         /// Power Off
         /// </summary>
 		public void ShutdownPower(){
-			SetDevicePower(DeviceName,WINAPI.POWER_NAME,(uint)POWER_MODE.PwrHardOff);
+			SetDevicePower(DeviceName,WINAPI.POWER_NAME,(uint)POWER_STATE.D4);
 		}
         /// <summary>
         /// Device IOControl

@@ -209,7 +209,7 @@ namespace QUANOTRA
         public PowerClass()
         {
             // Only builds the device object. No IOControl call works until Open succeeds.
-            PwrDrawer = new Device("PKD1:", CONST.GENERIC_READ | CONST.GENERIC_WRITE);
+            PwrDrawer = new Device("PKD1:", WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE);
         }
 
         public bool Open()

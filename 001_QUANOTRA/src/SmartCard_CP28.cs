@@ -136,7 +136,7 @@ namespace QUANOTRA
         public SmartCard(int no)
         {
             Slot = no;
-            SCard = new Device("SAM" + Slot + ":", CONST.GENERIC_READ | CONST.GENERIC_WRITE);
+            SCard = new Device("SAM" + Slot + ":", WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE);
         }
 
         // 插入、拔除智能卡时的蜂鸣声，前1个参数指示鸣叫次数，后1个参数指示每次

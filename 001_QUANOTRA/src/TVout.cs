@@ -6,6 +6,16 @@ using System.Threading;
 namespace QUANOTRA
 {
     /// <summary>
+    /// Raster operation of DrawImage; each value is the operation's index.
+    /// </summary>
+    public enum TvOutDrawMode
+    {
+        SRCCOPY = 0xCC,
+        TvRopMODE_D5 = 0xD5,
+        TvRopMODE_E6 = 0xE6,
+    }
+
+    /// <summary>
     /// Customer display output: bitmaps, video, an image slideshow and a scrolling marquee.
     /// </summary>
     public static class TVout

@@ -31,7 +31,7 @@ namespace QUANOTRA
 
         public iButtonClass()
         {
-            iButton = new Device("HDQ1:", (uint)(Device.GENERIC_READ | Device.GENERIC_WRITE));
+            iButton = new Device("HDQ1:", (uint)(WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE));
 
             {
                 int i;

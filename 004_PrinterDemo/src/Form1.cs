@@ -156,10 +156,10 @@ namespace PrinterDemo
             QuanotraPrinter.Start();
 
             //等待打印完成
-            while (QuanotraPrinter.GetStatus() != PrnStatus.Idle)
+            while (QuanotraPrinter.GetStatus() != PrnStatus.Done)
             {
-                // DoEvents keeps the form responsive, and the loop ends only once the printer
-                // reports Idle.
+                // DoEvents keeps the form responsive, and the loop ends only once the print
+                // worker reports Done.
                 Application.DoEvents();
             }
         }

@@ -8,17 +8,6 @@ using QUANOTRA.Printer;
 namespace QUANOTRA.Printer
 {
     /// <summary>
-    /// Progress of one print job, moved forward by the PrnOrder thread after Start is called.
-    /// </summary>
-    public enum PrnStatus
-    {
-        Stop,
-        Start,
-        PrintNow,
-        Done
-    };
-
-    /// <summary>
     /// Static wrapper around the "PNT1:" printer device and the native image printing routines.
     /// Open must succeed before any other member is used.
     /// </summary>
