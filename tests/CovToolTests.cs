@@ -2,7 +2,6 @@ using System;
 using QUANOTRA;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {

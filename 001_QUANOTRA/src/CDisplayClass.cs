@@ -131,7 +131,7 @@ namespace QUANOTRA
                     bmp.Dispose();
                     gr.Dispose();
                 }
-                bmp = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                bmp = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                 gr = Graphics.FromImage(bmp);
                 Clear();
                 // One bit per pixel, with each row rounded up to whole bytes, plus 16 bytes; for

@@ -539,7 +539,7 @@ namespace QUANOTRA
 			// and any field not written stays zero.
 			for(int i = 0; i < ENTRY_SIZE; i++)
 				System.Runtime.InteropServices.Marshal.WriteByte(
-                (System.IntPtr) (((IntPtr)rasEntry_).ToInt32()+ i)
+                (System.IntPtr) (((IntPtr)rasEntry_).ToInt64()+ i)
                 ,(byte) 0x00); 
 		}
 
@@ -555,29 +555,29 @@ namespace QUANOTRA
 			System.Runtime.InteropServices.Marshal.WriteInt32(wPtr,ENTRY_SIZE);
 			// The name is written as UTF-16, two bytes per character. "GPRS" fills offsets 4 to
 			// 11.
-			wPtr = (IntPtr)((IntPtr)rasEntry_).ToInt32() + 4;	//szEntryName의 포인터위치
+			wPtr = (IntPtr)((IntPtr)rasEntry_).ToInt64() + 4;	//szEntryName의 포인터위치
 
 			// szEntryName설정
 			foreach(byte val in System.Text.Encoding.Unicode.GetBytes(connName_)) {
 				System.Runtime.InteropServices.Marshal.WriteByte(wPtr,val);
-				wPtr = (System.IntPtr) ((IntPtr)wPtr).ToInt32() + 1;
+				wPtr = (System.IntPtr) ((IntPtr)wPtr).ToInt64() + 1;
 			}
 
 			// The user name starts at offset 402 and the password at 916, both also UTF-16.
-			wPtr = (IntPtr)((IntPtr)rasEntry_).ToInt32() + 402;	//szUserName의 포인터위치
+			wPtr = (IntPtr)((IntPtr)rasEntry_).ToInt64() + 402;	//szUserName의 포인터위치
 
 			// szUserName설정
 			foreach(byte val in System.Text.Encoding.Unicode.GetBytes(userName_)) {
 				System.Runtime.InteropServices.Marshal.WriteByte(wPtr,val);
-				wPtr = (System.IntPtr) ((IntPtr)wPtr).ToInt32() + 1;
+				wPtr = (System.IntPtr) ((IntPtr)wPtr).ToInt64() + 1;
             }
 
-			wPtr = (IntPtr)((IntPtr)rasEntry_).ToInt32() + 916;	//szPassword의 포인터위치
+			wPtr = (IntPtr)((IntPtr)rasEntry_).ToInt64() + 916;	//szPassword의 포인터위치
 
 			// szPassword설정
 			foreach(byte val in System.Text.Encoding.Unicode.GetBytes(password_)) {
 				System.Runtime.InteropServices.Marshal.WriteByte(wPtr,val);
-				wPtr = (System.IntPtr) ((IntPtr)wPtr).ToInt32() + 1;
+				wPtr = (System.IntPtr) ((IntPtr)wPtr).ToInt64() + 1;
 			}
 		}
 

@@ -149,12 +149,12 @@ namespace QUANOTRA
         delegate void ClearTextBoxCallBack();
         delegate void TextBoxCallBack(string msg);
         /// <summary>
-        /// Fills the rectangle on the TV output with one colour in RGB565 so the video has a plain
+        /// Fills the rectangle on the TV output with one colour in 24-bit RGB so the video has a plain
         /// background to appear over.
         /// </summary>
         public static void VideoArea(int x, int y, int width, int height, Color col)
         {
-            using (Bitmap bmp = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format16bppRgb565))
+            using (Bitmap bmp = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
             {
                 using (Graphics gr = Graphics.FromImage(bmp))
                 {

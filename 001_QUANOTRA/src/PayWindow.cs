@@ -54,7 +54,7 @@ namespace QUANOTRA
 
         private void Init()
         {
-            bmp = new Bitmap(m_width, 60, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            bmp = new Bitmap(m_width, 60, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             gr = Graphics.FromImage(bmp);
 
             gr.FillRectangle(bb, new Rectangle(0, 0, m_width, 60));

@@ -154,8 +154,7 @@ namespace QUANOTRA
                     Ev.Y = m_tchpoint[i].y * m_Height / 10000;                     
                     Ev.ID = id;
 
-                    // A primary flag without a down flag also counts as a press.
-                    if ((f & (TOUCHEVENTF_DOWN | TOUCHEVENTF_PRIMARY)) != 0)
+                    if ((f & TOUCHEVENTF_DOWN) != 0)
                     {
                         // m_Press keeps a repeated down from raising a second OnMouseDown before
                         // the matching up.
@@ -209,7 +208,7 @@ namespace QUANOTRA
                         for (int i = 0; i < cnt; i++)
                         {
                             this.m_tchpoint[i]=(CETOUCHINPUT)Marshal.PtrToStructure(ptemp, typeof(CETOUCHINPUT));
-                            ptemp = new IntPtr(ptemp.ToInt32() + 44);
+                            ptemp = new IntPtr(ptemp.ToInt64() + 44);
                         }
                         Marshal.FreeHGlobal(pss);
                 }

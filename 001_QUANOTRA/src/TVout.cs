@@ -169,7 +169,7 @@ namespace QUANOTRA
 
             // The work bitmap is always 480x260, so an image is clipped to that size before
             // scaling to the target area.
-            Bitmap bmp = new Bitmap(480, 260, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            Bitmap bmp = new Bitmap(480, 260, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             Graphics gr=Graphics.FromImage(bmp);
             Brush brs = new SolidBrush(m_adc);
             System.IO.DirectoryInfo folder = new System.IO.DirectoryInfo(ADPath);
@@ -227,7 +227,7 @@ namespace QUANOTRA
             Brush bb = new SolidBrush(BackColor);
             Brush bt = new SolidBrush(ForeColor);
 
-            marqueebmp = new Bitmap(m_mqw, m_mqh, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            marqueebmp = new Bitmap(m_mqw, m_mqh, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             marqeegr = Graphics.FromImage(marqueebmp);
             marqeegr.Clear(BackColor);
             TVout.TvDrawImage(marqueebmp, m_mqx, m_mqy, m_mqw, m_mqh);
@@ -240,7 +240,7 @@ namespace QUANOTRA
                 // A 200-pixel text in a 480-pixel window gives a width of 1160.
                 int w = (int)marqeegr.MeasureString(TestMsg[i], f).Width + m_mqw * 2;
                 int h = m_mqh;
-                Msgbmp[i] = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                Msgbmp[i] = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                 using (Graphics g = Graphics.FromImage(Msgbmp[i]))
                 {
                     g.FillRectangle(bb, 0, 0, w, h);

@@ -86,7 +86,7 @@ namespace QUANOTRA.Printer
         {
             if (PrnBitMap != null) PrnBitMap.Dispose();
 
-            PrnBitMap = new Bitmap(m_PrnWidth, Height, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            PrnBitMap = new Bitmap(m_PrnWidth, Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             return PrnBitMap;
         }
 
