@@ -154,7 +154,7 @@ BOOL DeleteObject(void *h)
 
 /* ---- handles ---- */
 
-#define MAXH 64
+#define MAXH 1024
 typedef struct {
     int used, closed;
     char name[32];     /* device name without the colon, e.g. PNT1 */
@@ -199,16 +199,20 @@ intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, uint32_t 
     intptr_t h;
     if (!stub_path(p, sizeof p, "") || n < 2 || n > 31 || name[n - 1] != ':')
         return -1;
+    static intptr_t last;
+    int tries;
     pthread_mutex_lock(&lock);
-    for (h = 1; h <= MAXH; h++)
+    /* a closed handle's number is given out again only after all the others */
+    for (tries = 0, h = last % MAXH + 1; tries < MAXH; tries++, h = h % MAXH + 1)
         if (!handles[h].used || handles[h].closed) {
             memset(&handles[h], 0, sizeof handles[h]);
             handles[h].used = 1;
             memcpy(handles[h].name, name, n - 1);
+            last = h;
             break;
         }
     pthread_mutex_unlock(&lock);
-    return h <= MAXH ? h : -1;
+    return tries < MAXH ? h : -1;
 }
 
 BOOL CloseHandle(intptr_t h)
