@@ -133,15 +133,16 @@ int stub_save_png(void *image, const char *file)
 {
     static const clsid_t png = { 0x557CF406, 0x1A04, 0x11D3, { 0x9A, 0x73, 0x00, 0x00, 0xF8, 0x1E, 0xF3, 0x2E } };
     int (*save)(void *, const uint16_t *, const clsid_t *, const void *) = stub_gdip("GdipSaveImageToFile");
-    char p[4096];
-    uint16_t w[4096];
+    char p[4096], tmp[4110];
+    uint16_t w[4110];
     size_t i;
     if (!image || !save || !stub_path(p, sizeof p, file))
         return 0;
-    for (i = 0; p[i] && i < 4095; i++)
-        w[i] = (unsigned char)p[i];
+    snprintf(tmp, sizeof tmp, "%s.tmp", p);   /* written whole, then put in place: a reader never sees half */
+    for (i = 0; tmp[i] && i < 4109; i++)
+        w[i] = (unsigned char)tmp[i];
     w[i] = 0;
-    return save(image, w, &png, NULL) == 0;
+    return save(image, w, &png, NULL) == 0 && rename(tmp, p) == 0;
 }
 
 BOOL DeleteObject(void *h)

@@ -25,8 +25,9 @@ void DeInit(void) { stub_log("DeInit"); }
 
 BOOL DrawImage(void *hbm, int x, int y, int w, int h, int sx, int sy, int mode)
 {
+    BOOL ok = stub_save_png(hbm, "TVOUT.png");
     stub_log("DrawImage %d %d %d %d 0x%02X", x, y, w, h, mode);
-    return stub_save_png(hbm, "TVOUT.png");
+    return ok;
 }
 
 void SetVideoWindow(intptr_t hwnd, BOOL big, int x, int y, int w, int h)

@@ -40,7 +40,8 @@ namespace Tests
         public static void Put(string file, string text)
         {
             WaitFor(() => !File.Exists(PathOf(file)));
-            File.WriteAllText(PathOf(file), text);
+            File.WriteAllText(PathOf(file + ".tmp"), text);
+            File.Move(PathOf(file + ".tmp"), PathOf(file));
         }
 
         public static string[] Log()

@@ -71,7 +71,16 @@ namespace Tests
         {
             SetCutter(1);
             var f = StartPrinterDemo(null);
-            Assert.Equal(384, Devices.Field<System.Windows.Forms.PictureBox>(f, "pictureBox1").Width);
+            var pb = Devices.Field<System.Windows.Forms.PictureBox>(f, "pictureBox1");
+            Assert.Equal(384, pb.Width);
+            Devices.Pump(300);
+            using (var screen = new Bitmap(384, 36))
+            {
+                using (Graphics g = Graphics.FromImage(screen))
+                    g.CopyFromScreen(pb.PointToScreen(Point.Empty), Point.Empty, screen.Size);
+                Assert.Equal(Color.White.ToArgb(), screen.GetPixel(383, 35).ToArgb());
+                Assert.True(InkRight(screen, 0, 36) > 100);      // the font page's first line is on screen
+            }
 
             Devices.Click(f, "btPrint");
             Assert.Equal(QUANOTRA.Printer.PrnStatus.Done, QUANOTRA.Printer.QuanotraPrinter.GetStatus());

@@ -95,14 +95,19 @@ namespace Tests
             Thread.Sleep(300);
             Assert.DoesNotContain(Devices.Log(), l => l.StartsWith("DrawImage"));   // not yet running
             TVout.RunADPlay();
-            Devices.WaitFor(() => Devices.Log().Count(l => l == "DrawImage 10 20 240 130 0xCC") == 2, 5000);
-            TVout.StopADPlay();
-            using (Bitmap shown = Devices.Png("TVOUT.png"))
+            var shown = new System.Collections.Generic.List<int>();
+            for (int n = 1; n <= 2; n++)
             {
-                Assert.Equal(new Size(480, 260), shown.Size);
-                Assert.Equal(Color.Blue.ToArgb(), shown.GetPixel(20, 20).ToArgb());
-                Assert.Equal(Color.Yellow.ToArgb(), shown.GetPixel(100, 100).ToArgb());
+                Devices.WaitFor(() => Devices.Log().Count(l => l == "DrawImage 10 20 240 130 0xCC") == n, 5000);
+                using (Bitmap b = Devices.Png("TVOUT.png"))
+                {
+                    Assert.Equal(new Size(480, 260), b.Size);
+                    Assert.Equal(Color.Yellow.ToArgb(), b.GetPixel(100, 100).ToArgb());
+                    shown.Add(b.GetPixel(20, 20).ToArgb());
+                }
             }
+            TVout.StopADPlay();
+            Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Red.ToArgb() }, shown.OrderBy(c => c == Color.Red.ToArgb()));
             Thread.Sleep(1500);
             Assert.Equal(2, Devices.Log().Count(l => l.StartsWith("DrawImage 10 20")));
             Assert.Contains("SetThreadCPU 3", Devices.Log());

@@ -86,7 +86,7 @@ namespace QUANOTRA.Printer
         {
             if (PrnBitMap != null) PrnBitMap.Dispose();
 
-            PrnBitMap = new Bitmap(m_PrnWidth, Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            PrnBitMap = new Bitmap(m_PrnWidth, Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
             return PrnBitMap;
         }
 
