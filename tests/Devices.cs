@@ -40,7 +40,14 @@ namespace Tests
         public static void Put(string file, string text)
         {
             WaitFor(() => !File.Exists(PathOf(file)));
+            Write(file, text);
+        }
+
+        /// <summary>Writes a device file whole, so the stand-in never reads half of it.</summary>
+        public static void Write(string file, string text)
+        {
             File.WriteAllText(PathOf(file + ".tmp"), text);
+            File.Delete(PathOf(file));
             File.Move(PathOf(file + ".tmp"), PathOf(file));
         }
 

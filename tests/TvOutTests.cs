@@ -90,8 +90,8 @@ namespace Tests
                     b.Save(Path.Combine(ads, c.Name + ".png"));
                 }
             TVout.Open();
-            TVout.InitAD(ads);
             TVout.SetupADPlay(10, 20, 240, 130, Color.Yellow, 0);
+            TVout.InitAD(ads);
             Thread.Sleep(300);
             Assert.DoesNotContain(Devices.Log(), l => l.StartsWith("DrawImage"));   // not yet running
             TVout.RunADPlay();
