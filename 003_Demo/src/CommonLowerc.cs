@@ -85,7 +85,7 @@ public class CommonLowerc
 		string ss="";
 		
 		status = 1;
-		slen = len[0];
+		slen = len[0] - 2;	// len[0] counts the command and length bytes too
 
 		if(op == 0) return -1;
 		
