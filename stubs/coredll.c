@@ -209,6 +209,8 @@ intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, uint32_t 
             memset(&handles[h], 0, sizeof handles[h]);
             handles[h].used = 1;
             memcpy(handles[h].name, name, n - 1);
+            if (!strncmp(name, "SAM", 3))
+                sam_open(handles[h].name);
             last = h;
             break;
         }
@@ -243,11 +245,6 @@ static int hexbytes(const char *s, uint8_t *out, int max)
     }
     return n;
 }
-
-int rid_ioctl(int code, const uint8_t *in, int insize, uint8_t *out, int outsize, int *ret);
-int sam_ioctl(const char *name, int code, const uint8_t *in, int insize, uint8_t *out, int outsize, int *ret);
-int sam_read(const char *name, uint8_t *buf, int len);
-void sam_write(const char *name, const uint8_t *buf, int len);
 
 BOOL ReadFile(intptr_t h, uint8_t *buf, int len, int *read, int overlap)
 {

@@ -16,4 +16,11 @@ int stub_take_line(const char *file, char *line, size_t n); /* first line, remov
 void *stub_gdip(const char *sym);                        /* a libgdiplus function */
 int stub_save_png(void *image, const char *file);        /* GpImage* saved into the device folder */
 void stub_printer_busy(int ms);                          /* PNT1: reports busy for ms */
+
+/* the card reader (rid.c) and the smart-card slots (sam.c) */
+int rid_ioctl(int code, const uint8_t *in, int insize, uint8_t *out, int outsize, int *ret);
+int sam_ioctl(const char *name, int code, const uint8_t *in, int insize, uint8_t *out, int outsize, int *ret);
+int sam_read(const char *name, uint8_t *buf, int len);
+void sam_write(const char *name, const uint8_t *buf, int len);
+void sam_open(const char *name);
 #endif

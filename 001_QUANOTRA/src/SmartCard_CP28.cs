@@ -800,16 +800,16 @@ namespace QUANOTRA
             t_protocol = 0;
             // TD1 exists only when T0 has bit 0x80 set. Without it, defaults apply and the match
             // step is skipped.
-            if (ibyte[1, 3].present)
+            if (ibyte[0, 3].present)
             {
-                t_protocol = (byte)(ibyte[1, 3].data & 0x0F);
+                t_protocol = (byte)(ibyte[0, 3].data & 0x0F);
 
                 //Match with reader capability...whether Fi and Di could match ...
                 if (!(sc_MatchReader((uint)Ftab[fi], (uint)Dtab[di])))
                 {
 					// TD1 bit 0x80 clear means no TD2 follows. Only then is a warm reset tried,
 					// with the defaults requested by PTS.
-					if ((ibyte[1, 3].data & 0x80) == 0)
+					if ((ibyte[0, 3].data & 0x80) == 0)
 					{
 						rs = sc_WarmReset();   
 						if (rs != RetCode.OK) 
