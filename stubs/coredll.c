@@ -231,7 +231,7 @@ static int is(handle_t *d, const char *name) { return strcmp(d->name, name) == 0
 
 static void put32(uint8_t *b, uint32_t v) { b[0] = v; b[1] = v >> 8; b[2] = v >> 16; b[3] = v >> 24; }
 
-static int hexbytes(const char *s, uint8_t *out, int max)
+int stub_hex(const char *s, uint8_t *out, int max)
 {
     int n = 0;
     unsigned v;
@@ -280,7 +280,7 @@ BOOL ReadFile(intptr_t h, uint8_t *buf, int len, int *read, int overlap)
         uint8_t key[8];
         memset(key, 0xFF, 8);
         if ((s = stub_read("HDQ1.in", NULL)) != NULL) {
-            hexbytes(s, key, 8);
+            stub_hex(s, key, 8);
             free(s);
         }
         for (i = 1; i < len && i < 9; i++)
@@ -450,7 +450,7 @@ static int power(intptr_t h, int code, uint8_t *in, int insize, uint8_t *out, in
     case 0x03: /* GET_PRODUCT_ID */
         if (!out || outsize < 13 || (s = stub_read("PKD1.id", NULL)) == NULL)
             return FALSE;
-        i = hexbytes(s, out, 13);
+        i = stub_hex(s, out, 13);
         free(s);
         if (i != 13)
             return FALSE;

@@ -18,26 +18,14 @@ static uint8_t transfer_value[4], transfer_addr[4];
 /* Loads RID1.card; without it (or with another card) the field is empty. */
 static int load(void)
 {
-    char *s = stub_read("RID1.card", NULL), *p;
-    int b, i;
-    unsigned v;
-    if (!s) {
+    char *s = stub_read("RID1.card", NULL);
+    int n = s ? stub_hex(s, &card[0][0], sizeof card) : 0;
+    free(s);
+    if (n != (int)sizeof card) {
         selected = halted = have_transfer = 0;
         auth_sector = -1;
         return 0;
     }
-    for (p = s, b = 0; b < 64; b++)
-        for (i = 0; i < 16; i++) {
-            while (*p == ' ' || *p == '\r' || *p == '\n')
-                p++;
-            if (sscanf(p, "%2x", &v) != 1) {
-                free(s);
-                return 0;
-            }
-            card[b][i] = (uint8_t)v;
-            p += 2;
-        }
-    free(s);
     return 1;
 }
 

@@ -27,19 +27,11 @@ static slot_t *slot_of(const char *name, int *n)
 
 static int hexfile(const char *file, uint8_t *out, int max)
 {
-    char *s = stub_read(file, NULL), *p;
-    unsigned v;
-    int n = 0;
+    char *s = stub_read(file, NULL);
+    int n;
     if (!s)
         return -1;
-    for (p = s; *p && n < max; ) {
-        while (*p == ' ' || *p == '\r' || *p == '\n' || *p == '\t')
-            p++;
-        if (!*p || sscanf(p, "%2x", &v) != 1)
-            break;
-        out[n++] = (uint8_t)v;
-        p += 2;
-    }
+    n = stub_hex(s, out, max);
     free(s);
     return n;
 }
@@ -53,7 +45,7 @@ static int atr(int n, uint8_t *out)
 
 static void send(slot_t *s, const uint8_t *b, int n)
 {
-    if (n > 0 && s->qn + n <= (int)sizeof s->q) {
+    if (n > 0 && s->qn >= 0 && s->qn + n <= (int)sizeof s->q) {
         memcpy(s->q + s->qn, b, n);
         s->qn += n;
     }

@@ -13,6 +13,7 @@ int stub_path(char *out, size_t n, const char *file);   /* device folder/file; 0
 void stub_log(const char *fmt, ...);                     /* one line into stubs.log */
 char *stub_read(const char *file, size_t *len);          /* whole file (malloc'd, 0-ended) or NULL */
 int stub_take_line(const char *file, char *line, size_t n); /* first line, removed from the file */
+int stub_hex(const char *s, uint8_t *out, int max);      /* hex digit pairs (blanks between) into bytes */
 void *stub_gdip(const char *sym);                        /* a libgdiplus function */
 int stub_save_png(void *image, const char *file);        /* GpImage* saved into the device folder */
 void stub_printer_busy(int ms);                          /* PNT1: reports busy for ms */
