@@ -75,7 +75,6 @@ static int command(int cmd, const uint8_t *p, int n, uint8_t *data, int *dn)
     static const int len[][2] = { { 0x52, 0 }, { 0x41, 1 }, { 0x42, 1 }, { 0x43, 4 }, { 0x73, 8 },
         { 0x46, 1 }, { 0x47, 17 }, { 0x48, 5 }, { 0x49, 5 }, { 0x4A, 1 }, { 0x4B, 1 }, { 0x45, 0 },
         { 0x4F, 0 }, { 0xB0, 8 }, { 0xB2, 10 }, { 0xB3, 9 } };
-    static uint8_t password[8];
     int i, known = cmd == 0x71, b = n > 0 ? p[0] : 0;
     uint32_t v, amount;
     for (i = 0; i < (int)(sizeof len / sizeof len[0]); i++)
@@ -97,8 +96,7 @@ static int command(int cmd, const uint8_t *p, int n, uint8_t *data, int *dn)
         data[9] = 0x10;
         *dn = 10;
         return MI_OK;
-    case 0xB0: /* the communication password */
-        memcpy(password, p, 8);
+    case 0xB0: /* the communication password: the reader keeps it in its log */
         stub_log("RID1 PASSWORD %02X%02X%02X%02X%02X%02X%02X%02X", p[0], p[1], p[2], p[3], p[4], p[5], p[6], p[7]);
         return MI_OK;
     }
