@@ -147,6 +147,11 @@ namespace Tests
             Assert.True(DateTime.Now - t0 >= TimeSpan.FromMilliseconds(500));
             Assert.Equal(RFIDDriver.CardResult.TimeOut, r.Result);
             Assert.Contains("Card access time out!", log.Text);
+
+            r.SelectKey(RFIDDriver.KeyType.KeyA, r.InitKey);   // the right key: the next job reports OK
+            Run(r, RFIDDriver.JobMode.ReadBlock);
+            Assert.Equal(100, r.NewValue);
+            Assert.Equal(RFIDDriver.CardResult.OK, r.Result);
             r.Close();
         }
 

@@ -645,6 +645,7 @@ namespace QUANOTRA.RFID
                 Success = false;
                 GetOldValue = false;
 				p_GetAccess=false;
+                p_CardResult = CardResult.OK;
 				break;
 			case JobStatus.WaitCard:
 				rc=ReadCardNoA();
