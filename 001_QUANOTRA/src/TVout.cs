@@ -85,10 +85,10 @@ namespace QUANOTRA
 
         public static void TvDrawImage(Bitmap bmp, int x, int y, int width, int height)
         {
-            // The handle from GetHbitmap is not deleted here.
             IntPtr hbm = bmp.GetHbitmap();
 
             DrawImage(hbm, x, y, width, height, 0, 0, TvOutDrawMode.SRCCOPY);
+            WINAPI.DeleteObject(hbm);
         }
 
         public static void TvDrawImage(Bitmap bmp, int x, int y, int width, int height, TvOutDrawMode mode)
@@ -96,6 +96,7 @@ namespace QUANOTRA
             IntPtr hbm = bmp.GetHbitmap();
 
             DrawImage(hbm, x, y, width, height, 0, 0, mode);
+            WINAPI.DeleteObject(hbm);
         }
 
         /// <summary>
