@@ -158,8 +158,9 @@ namespace QUANOTRA
         {
             if (_GraphicsMode)
             {
-                // GetHbitmap makes a new GDI bitmap on each call.
-                CLCDImage(bmp.GetHbitmap(), this.Width, this.Height, CLCDBuffer);
+                IntPtr hbm = bmp.GetHbitmap();
+                CLCDImage(hbm, this.Width, this.Height, CLCDBuffer);
+                WINAPI.DeleteObject(hbm);
                 SubLCD.Write(CLCDBuffer, bSize);
             }
         }
