@@ -133,6 +133,12 @@ namespace Tests
             r.SetAccessBlockKey(new byte[] { 1, 2, 3, 4, 5, 6 }, new byte[] { 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5 }, 3, false);
             Run(r, RFIDDriver.JobMode.AccessMode);
             Assert.Equal("0102030405066E178969A0A1A2A3A4A5", Block(7));
+
+            r.SelectKey(RFIDDriver.KeyType.KeyA, new byte[] { 1, 2, 3, 4, 5, 6 });  // a write job next goes to block 4 again
+            r.PutWriteData(Enumerable.Repeat((byte)0x44, 16).ToArray());
+            Run(r, RFIDDriver.JobMode.WriteBlock);
+            Assert.Equal(new string('4', 32), Block(4));
+            Assert.Equal("0102030405066E178969A0A1A2A3A4A5", Block(7));
             r.Close();
         }
 
@@ -174,6 +180,17 @@ namespace Tests
             Devices.WaitFor(() => log.Text.Contains("Card No :55667788"));
             r.Close();
             Assert.Contains("RFID.Abort()", log.Text);
+
+            log.Text = "";                        // an increment in loop mode: every card gets it
+            Assert.True(r.Open());
+            r.PutValue(5);
+            r.DoJob(RFIDDriver.JobStatus.Start, RFIDDriver.JobMode.IncValue);
+            Devices.WaitFor(() => log.Text.Contains("Transfer Value is from 100 to 105"));
+            File.Delete(Devices.PathOf("RID1.card"));
+            Devices.WaitFor(() => log.Text.Contains("RFID Card Leave!"));
+            Devices.Write("RID1.card", Card("99AABBCC"));
+            Devices.WaitFor(() => log.Text.Split(new[] { "from 100 to 105" }, StringSplitOptions.None).Length == 3);
+            r.Close();
         }
     }
 }

@@ -407,7 +407,7 @@ namespace QUANOTRA.RFID
         case JobMode.AccessMode:
           // The access rights are read once per card pass. After ReadRight sets p_GetAccess,
           // JobStep becomes WriteBlock, so this case is not reached again until Start clears the
-          // flag.
+          // flag and sets JobStep back.
           if (!p_GetAccess)
           {
             WorkStep = JobStatus.GetRight;
@@ -539,8 +539,8 @@ namespace QUANOTRA.RFID
     private bool ReadRight()
     {
       RetCode rc;
-      // Moves BlockAddr to the sector's last block, and it stays there. The WriteBlock step that
-      // follows writes AccessBlock to that same block.
+      // Moves BlockAddr to the sector's last block until the next Start. The WriteBlock step
+      // that follows writes AccessBlock to that same block.
       BlockAddr |= 3;
       rc = Mifs_Read(BlockAddr|3);
       if (rc != RetCode.MI_OK) {
@@ -630,6 +630,10 @@ namespace QUANOTRA.RFID
 				break;
 			case JobStatus.Start:
                 CardNo = "";
+                // Each card pass starts the job afresh: an inc, dec or access-rights pass turned
+                // JobStep into a read or write, and ReadRight moved BlockAddr to the trailer.
+                JobStep = Job;
+                BlockAddr = SectorNo * 4 + BlockNo;
 				ShowLog(
 					"Job Mode : "+JobStep.ToString()+"\r\n"
 					+"Card authentication use "+keytype.ToString()+"\r\n"
@@ -729,7 +733,7 @@ namespace QUANOTRA.RFID
 				for (i=0; i<5; i++) {
 					rc=ReadCardNoA();
 					if (rc==RetCode.MI_OK) {
-						i=0;
+						i=-1;
 					}
 				}
 				ShowLog("RFID Card Leave!\r\n");
@@ -753,7 +757,8 @@ namespace QUANOTRA.RFID
 		TurnOff();
 		ShowLog("RFID Thread End\r\n");
 		WorkStep=JobStatus.Idle;
-		thdRFID=null;
+		// A DoJob that came in after the line above has put its own thread here already.
+		Interlocked.CompareExchange(ref thdRFID, null, Thread.CurrentThread);
 	}
 
     public RetCode Command(CommandCode code, byte len, byte[] buf) {
