@@ -16,6 +16,8 @@ typedef struct {
     uint8_t ins;          /* an instruction waiting for its data */
     int want, got;
     uint8_t data[256];
+    uint8_t hdr[5];       /* the command header received so far */
+    int hn;
 } slot_t;
 static slot_t slots[SLOTS];
 
@@ -101,7 +103,7 @@ static void header(slot_t *s, int n, const uint8_t *h)
 
 void sam_write(const char *name, const uint8_t *buf, int len)
 {
-    int n, k;
+    int n, k, i;
     slot_t *s = slot_of(name, &n);
     uint8_t a[33];
     if (!s || atr(n, a) < 0)
@@ -117,10 +119,18 @@ void sam_write(const char *name, const uint8_t *buf, int len)
             else
                 sw(s, 0x6A, 0x82);
         }
-    } else if (len == 4 && buf[0] == 0xFF) /* PTS request: echoed */
+        if (len > k) /* bytes past the data start the next command */
+            sam_write(name, buf + k, len - k);
+    } else if (len == 4 && buf[0] == 0xFF && !s->hn) /* PTS request: echoed */
         send(s, buf, 4);
-    else if (len == 5)
-        header(s, n, buf);
+    else
+        for (i = 0; i < len && !s->want; i++) { /* five header bytes make a command */
+            s->hdr[s->hn++] = buf[i];
+            if (s->hn == 5) {
+                s->hn = 0;
+                header(s, n, s->hdr);
+            }
+        }
 }
 
 int sam_read(const char *name, uint8_t *buf, int len)
@@ -168,7 +178,7 @@ int sam_ioctl(const char *name, int code, const uint8_t *in, int insize, uint8_t
         stub_log("SAM%d MATCHREADER %u %u", n, u32(in) >> 16, u32(in) & 0xFFFF);
         return TRUE;
     case 4: /* ACTIVATE: the card resets */
-        s->qn = s->want = 0;
+        s->qn = s->want = s->hn = 0;
         return in_slot;
     case 12: /* GETATR */
         if (!in_slot || !out || outsize < len)
@@ -182,7 +192,7 @@ int sam_ioctl(const char *name, int code, const uint8_t *in, int insize, uint8_t
         st = (in_slot ? 0x80000000u : 0) | (in_slot != s->was_in ? 1 : 0);
         s->was_in = in_slot;
         if (!in_slot)
-            s->qn = s->want = 0;
+            s->qn = s->want = s->hn = 0;
         out[0] = st; out[1] = st >> 8; out[2] = st >> 16; out[3] = st >> 24;
         *ret = 4;
         return TRUE;

@@ -96,6 +96,9 @@ namespace Tests
             Assert.Equal(new byte[] { 0x6A, 0x82 }, resp.Take(2));
             Assert.Equal(2, sc.sc_ApduCommand(0x00, 0xCA, 0, 0, -1, null, 2, resp));
             Assert.Equal(new byte[] { 0x6D, 0x00 }, resp.Take(2));
+            Assert.Equal(2, sc.sc_ApduCommand(0x00, 0xA4, 0, 0, 2, new byte[] { 0x3F, 0x00 }, 0, resp));   // case 4: Le is not sent
+            Assert.Equal(new byte[] { 0x90, 0x00 }, resp.Take(2));
+            Assert.Equal(10, sc.sc_GetChallenge8());
             Assert.Equal(SmartCard.RetCode.OK, sc.sc_TestCardReady());
             uint status = 0;
             Assert.True(sc.Cmd(SmartCard.Command.GETSTATUS, ref status));

@@ -279,11 +279,12 @@ namespace QUANOTRA
             }
             else
             {
-                // In case 4 the trailing Le byte counts as input here, so inlen = Lc + 1. An Le of
-                // 0 means 256.
-                inlen = buf[4] + 1;
+                // In case 4 only the Lc data bytes go to the card, as T=0 sends no Le; dropping Le
+                // from len keeps len - inlen at the next body byte. An Le of 0 means 256.
+                inlen = buf[4];
                 outlen = buf[len - 1];
                 if (outlen == 0) outlen = 256;
+                len--;
             }
 
             count = 0;
