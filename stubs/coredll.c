@@ -635,8 +635,8 @@ intptr_t SendMessage(intptr_t hwnd, uint32_t msg, int32_t wparam, uint32_t lpara
 #pragma pack(push, 1)
 typedef struct {
     uint8_t ac, flag, percent, r1;
-    uint32_t life, full, r2;
-    uint8_t bflag, bpercent, r3;
+    uint32_t life, full;
+    uint8_t r2, bflag, bpercent, r3;
     uint32_t blife, bfull, r4, r5, r6, r7;
 } power_ex;
 typedef struct {

@@ -58,7 +58,10 @@ namespace Tests
             ib.OniButtonDisconnect += (s, e) => gone++;
             Assert.True(ib.Open());
             ib.Start();
-            File.WriteAllText(Devices.PathOf("HDQ1.in"), "01 56 34 12 00 00 00 9C");
+            File.WriteAllText(Devices.PathOf("HDQ1.in"), "01 56 34 12 00 00 00 9C");     // a wrong CRC: no key read
+            Thread.Sleep(300);
+            Assert.Equal(0, reads);
+            File.WriteAllText(Devices.PathOf("HDQ1.in"), "01 56 34 12 00 00 00 05");
             Devices.WaitFor(() => reads == 1);
             Thread.Sleep(300);
             Assert.Equal(1, reads);
@@ -72,7 +75,7 @@ namespace Tests
 
             ib.Stop();
             Thread.Sleep(100);
-            File.WriteAllText(Devices.PathOf("HDQ1.in"), "01 56 34 12 00 00 00 9C");
+            File.WriteAllText(Devices.PathOf("HDQ1.in"), "01 56 34 12 00 00 00 05");
             Thread.Sleep(300);
             Assert.Equal(1, reads);
             ib.Close();
@@ -131,6 +134,8 @@ namespace Tests
 
             var st = new SYSTEM_POWER_STATUS_EX();
             Assert.Equal(1u, PowerClass.GetSystemPowerStatusEx(ref st, true));
+            Assert.Equal(BatteryFlag.Unknown, st.BackupBatteryFlag);            // no backup battery reading here
+            Assert.Equal(0xFFFFFFFFu, st.BackupBatteryFullLifeTime);
             var st2 = new SYSTEM_POWER_STATUS_EX2();
             uint size = (uint)Marshal.SizeOf(st2);
             Assert.Equal(size, PowerClass.GetSystemPowerStatusEx2(ref st2, size, true));

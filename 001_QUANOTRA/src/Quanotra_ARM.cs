@@ -218,7 +218,8 @@ namespace QUANOTRA
             if (rs)
             {
                 // Both threads start only after the device opens, since each one calls IOControl
-                // on it right away.
+                // on it right away. An earlier Close has set thdEnd.
+                thdEnd = false;
                 thdKeepWait = new Thread(new ThreadStart(KeepWaitProc));
                 thdKeepWait.Start();
                 thdPwr = new Thread(new ThreadStart(PowerMonitor));
@@ -323,7 +324,9 @@ namespace QUANOTRA
             while (!thdEnd)
             {
                 int ret=0;
-                PwrDrawer.IOControl((int)PKD_IOCTRL.MONITOR_POWER, null, 0, PwrMsg, 1, ref ret);
+                // A failed call or one without its byte brings no event.
+                if (!PwrDrawer.IOControl((int)PKD_IOCTRL.MONITOR_POWER, null, 0, PwrMsg, 1, ref ret) || ret != 1)
+                    continue;
                 PwrStatus = (PowerType)PwrMsg[0];
                 if (pwrChange != null)
                 {

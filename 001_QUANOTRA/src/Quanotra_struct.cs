@@ -43,7 +43,7 @@ namespace QUANOTRA
         /// Specifies the total number of seconds of battery life when at full charge, or “0xFFFFFFFF” if full lifetime is unknown.
         /// </summary>
         public UInt32 BatteryFullLifeTime;  //power in seconds when fully charged
-        public UInt32 Reserved2;
+        public byte Reserved2;
  
         /// <summary>
         /// Specifies the backup battery’s charge status.

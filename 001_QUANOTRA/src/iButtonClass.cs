@@ -36,8 +36,8 @@ namespace QUANOTRA
             {
                 int i;
                 int k;
-                // Builds the lookup table for the reflected 8-bit CRC with polynomial 0x8C; it is
-                // filled here but not used by the shown code.
+                // Builds the lookup table for the reflected 8-bit CRC with polynomial 0x8C, which
+                // ReadSerialNo checks the key's bytes with.
                 for (i = 0; i < 256; i++)
                 {
                     int r;
@@ -130,10 +130,13 @@ namespace QUANOTRA
             }
             byte crc = 0xff;
             // ANDs bytes 2–7; a read counts as good unless all six bytes are 0xFF, as when no key
-            // is present.
+            // is present, and only when the CRC over bytes 1–8 (family, serial, CRC) comes to 0.
             for (int i = 7; i > 1; i--)
                 crc &= buf[i];
-            return (crc != 0xff);
+            byte chk = 0;
+            for (int i = 1; i < 9; i++)
+                chk = crctbl[chk ^ buf[i]];
+            return (crc != 0xff) && chk == 0;
         }
 
         /// <summary>
