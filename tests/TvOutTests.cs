@@ -23,6 +23,7 @@ namespace Tests
             Assert.Equal(576, QuanotraPrinter.Width);
 
             Assert.True(QuanotraPrinter.PrintString("Total 1.00\n"));
+            Assert.True(QuanotraPrinter.PrintString(""));
             QuanotraPrinter.FullCutWithFeed(300);
             QuanotraPrinter.HalfCutWithFeed(5);
             QuanotraPrinter.FullCut();
@@ -89,6 +90,7 @@ namespace Tests
                     using (Graphics g = Graphics.FromImage(b)) g.Clear(c);
                     b.Save(Path.Combine(ads, c.Name + ".png"));
                 }
+            File.WriteAllText(Path.Combine(ads, "notes.txt"), "no image");       // passed over
             TVout.Open();
             TVout.SetupADPlay(10, 20, 240, 130, Color.Yellow, 0);
             TVout.InitAD(ads);
@@ -112,6 +114,11 @@ namespace Tests
             Assert.Equal(2, Devices.Log().Count(l => l.StartsWith("DrawImage 10 20")));
             Assert.Contains("SetThreadCPU 3", Devices.Log());
             TVout.Close();
+
+            Directory.CreateDirectory(Path.Combine(ads, "empty"));              // nothing to show: the slideshow ends
+            TVout.InitAD(Path.Combine(ads, "empty"));
+            var show = (Thread)typeof(TVout).GetField("ADthd", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            Devices.WaitFor(() => !show.IsAlive);
         }
 
         [Fact]

@@ -296,7 +296,11 @@ namespace QUANOTRA
         /// </summary>
         /// <returns>스스템 리턴값</returns>
 		public bool Close(){
-			// The flag is cleared whatever CloseHandle returns. The caller gets the system result.
+			// A device that is not open is not closed again: its old handle value may belong to
+			// another device by now. Else the flag is cleared whatever CloseHandle returns, and
+			// the caller gets the system result.
+			if ( !isOpen )
+				return false;
 			isOpen = false;
 			return CloseHandle(m_Handle);
 		}

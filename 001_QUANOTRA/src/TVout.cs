@@ -179,17 +179,23 @@ namespace QUANOTRA
 
             while(true)
             {
+                bool shown = false;
                 for (int i = 0; i < fi.Length;i++ )
                 {
                     ADPlayEvent.WaitOne();
-                    // Each file is loaded on first display and then kept for later loops.
-                    if(bp[i]==null) bp[i]=new Bitmap(fi[i].FullName);
+                    // Each file is loaded on first display and then kept for later loops; a file
+                    // that is no image is passed over.
+                    try { if(bp[i]==null) bp[i]=new Bitmap(fi[i].FullName); }
+                    catch (ArgumentException) { continue; }
                     gr.FillRectangle(brs, 0, 0, 480, 260);
 
                     gr.DrawImage(bp[i], 5, 5);
                     TVout.TvDrawImage(bmp, m_adx, m_ady, m_adw, m_adh);
+                    shown = true;
                     Thread.Sleep(m_add*1000);
                 }
+                // A folder without an image has nothing to show, ever: the slideshow ends.
+                if (!shown) return;
             }
         }
 

@@ -32,6 +32,7 @@ namespace QUANOTRA.Printer
                     {
                         Microsoft.Win32.RegistryKey r = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Drivers\BuiltIn\QuanotraPNT", false);
                         uint u = Convert.ToUInt32(r.GetValue("Cutter"));
+                        r.Close();
                         Cutter = !(u == 0);
                     }
                     catch
@@ -69,6 +70,7 @@ namespace QUANOTRA.Printer
             // here.
             if (!InitPrinter((uint)Printer.Handle, m_PrnWidth))
             {
+                Printer.Close();
                 return false;
             }
 
@@ -92,12 +94,13 @@ namespace QUANOTRA.Printer
 
         public static void Close()
         {
-            // The worker is aborted before the page bitmap and native state are released. The
-            // short sleep gives the abort time to land.
+            // The worker is aborted before the page bitmap, native state and device are released.
+            // The short sleep gives the abort time to land.
             if (PrnThd != null) PrnThd.Abort();
             Thread.Sleep(100);
             if (PrnBitMap != null) PrnBitMap.Dispose();
             DeInit();
+            if (Printer != null) Printer.Close();
         }
 
         public static bool GetPrnStatus()
@@ -164,9 +167,9 @@ namespace QUANOTRA.Printer
         public static bool PrintString(string s)
         {
             // Only the low byte of each character is sent. An empty string makes Str2Byte return
-            // null.
+            // null, and nothing is sent.
             byte[] buf = CovTool.Str2Byte(s);
-            return Printer.Write(buf, buf.Length);
+            return buf == null || Printer.Write(buf, buf.Length);
         }
 
         public static void BmpToPrinter(int Height)
