@@ -68,13 +68,12 @@ namespace Tests
         }
 
         [Fact]
-        public void SoundCmdMakesEightBytesPerGroupAndKeepsOldDataForShortGroup()
+        public void SoundCmdMakesEightBytesPerGroupAndNothingForAShortGroup()
         {
             SoundCmd.Make(new ushort[] { 2, 1600, 60, 40, 1, 2400, 200, 40, 9 });
             Assert.Equal(new byte[] { 2, 0, 0x40, 0x06, 60, 0, 40, 0, 1, 0, 0x60, 0x09, 200, 0, 40, 0 }, SoundCmd.playbuf);
-            byte[] before = SoundCmd.playbuf;
             SoundCmd.Make(new ushort[] { 1, 2, 3 });
-            Assert.Same(before, SoundCmd.playbuf);
+            Assert.Empty(SoundCmd.playbuf);
         }
     }
 }

@@ -15,6 +15,7 @@ namespace QUANOTRA
         {
             if (IsOpen)
                 BuzDrv.Close();
+            IsOpen = false;
         }
 
         /// <summary>
@@ -54,13 +55,12 @@ namespace QUANOTRA
         }
         public static void Make(UInt16[] sound)
         {
-            // With fewer than four values playbuf is not rebuilt, so the previous tone data, or
-            // null, is written.
+            // With fewer than four values playbuf is empty, and nothing is played.
             int data_def = sound.Length / 4;
+            // Each group becomes eight bytes, four 16-bit values written in order.
+            playbuf = new byte[data_def * (4 * 2)];
             if (data_def > 0)
             {
-                // Each group becomes eight bytes, four 16-bit values written in order.
-                playbuf = new byte[data_def * (4 * 2)];
                 for (int i = 0; i < data_def; i++)
                 {
                     Put(sound, i * 4);

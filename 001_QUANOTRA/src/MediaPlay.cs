@@ -204,7 +204,11 @@ namespace QUANOTRA
                 // list below the saved index.
                 if (PlayIndex >= count)
                     PlayIndex = 0;
-                hWnd = TVout.PlayVideo(MediaPath + "\\" + m_list.GetList(PlayIndex));
+                string fn = m_list.GetList(PlayIndex);
+                // The list may have shrunk since Count was read; the next round reads it again.
+                if (fn == null)
+                    continue;
+                hWnd = TVout.PlayVideo(MediaPath + "\\" + fn);
                 // Both window rectangles are given to the player so later big/small switches need
                 // only a message.
                 TVout.SetVideoWindow(hWnd, true, BigWindow.X, BigWindow.Y, BigWindow.Width, BigWindow.Height);
@@ -232,9 +236,9 @@ namespace QUANOTRA
             string d;
             lock (m_Lock)
             {
-                // Throws if idx is out of range; the player thread checks Count first but the list
+                // Null if idx is out of range: the player thread checks Count first but the list
                 // may shrink in between.
-                d = m_list[idx];
+                d = idx < m_list.Count ? m_list[idx] : null;
             }
             return d;
         }

@@ -32,7 +32,10 @@ namespace QUANOTRA
             // must succeed before the reader thread starts.
             bRet = telcat.IOControl((int)TELCAT_IOCTL.GET_RCV_PACKET_LEN, null, 0, buf, buf.Length, ref size);
             if (!bRet)
+            {
+                telcat.Close();
                 return false;
+            }
             m_buf = new byte[CovTool.toInt(buf, 0)];
             m_thd = new System.Threading.Thread(mainproc);
             m_thd.Start();
