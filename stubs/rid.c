@@ -74,7 +74,7 @@ static int command(int cmd, const uint8_t *p, int n, uint8_t *data, int *dn)
 {
     static const int len[][2] = { { 0x52, 0 }, { 0x41, 1 }, { 0x42, 1 }, { 0x43, 4 }, { 0x73, 8 },
         { 0x46, 1 }, { 0x47, 17 }, { 0x48, 5 }, { 0x49, 5 }, { 0x4A, 1 }, { 0x4B, 1 }, { 0x45, 0 },
-        { 0x4F, 0 }, { 0xB0, 8 }, { 0xB2, 10 }, { 0xB3, 9 } };
+        { 0x4F, 0 }, { 0xB0, 8 }, { 0xB2, 10 }, { 0xB3, 9 }, { 0x74, 2 } };
     int i, known = cmd == 0x71, b = n > 0 ? p[0] : 0;
     uint32_t v, amount;
     for (i = 0; i < (int)(sizeof len / sizeof len[0]); i++)
@@ -111,7 +111,7 @@ static int command(int cmd, const uint8_t *p, int n, uint8_t *data, int *dn)
         data[0] = 0x04; data[1] = 0x00;
         *dn = 2;
         return MI_OK;
-    case 0x42: case 0x71: /* Anticoll, Anticoll2 */
+    case 0x42: case 0x71: case 0x74: /* Anticoll, Anticoll2, CascAnticoll: the 4-byte serial is one level */
         if (halted)
             return MI_NOTAGERR;
         memcpy(data, card[0], 4);

@@ -244,7 +244,7 @@ namespace Demo
                         for (int i = 0; i < 5; i++)
                         {
                             if (ReadCardNoA() == RetCode.MI_OK)
-                                i = 0;
+                                i = -1;
                         }
                         printf("RFID Card Leave!\r\n");
                         // WorkStatus is still WaitCard, so the loop runs again, plays the ready
@@ -252,6 +252,7 @@ namespace Demo
                         break;
                     default:
                         printf("Unknow Work Status : " + (int)WorkStatus + "\r\n");
+                        bExit = true;
                         break;
                 }
             }

@@ -157,11 +157,10 @@ public class RfidMiddlec
 		this.SndStr[0] = 72;
 		this.SndStr[1] = 5;
 		this.SndStr[2] = Adr;
-		// Only the low 16 bits of Value are sent, high byte first. For example, 0x1234 becomes 12
-		// 34, and 0x12345 also becomes 23 45.
-		this.SndStr[3] = (byte)(Value >> 8);
-		this.SndStr[4] = (byte)(Value - (long)this.SndStr[3] * 256L);
-		this.len[0] = 5;
+		// The low 32 bits of Value follow the address, low byte first, as the reader takes them.
+		// For example, 0x12345 becomes 45 23 01 00.
+		CovTool.UIntToByte((uint)Value, this.SndStr, 3);
+		this.len[0] = 7;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
 	}
 
@@ -170,9 +169,8 @@ public class RfidMiddlec
 		this.SndStr[0] = 73;
 		this.SndStr[1] = 5;
 		this.SndStr[2] = Adr;
-		this.SndStr[3] = (byte)(Value >> 8);
-		this.SndStr[4] = (byte)(Value - (long)this.SndStr[3] * 256L);
-		this.len[0] = 5;
+		CovTool.UIntToByte((uint)Value, this.SndStr, 3);
+		this.len[0] = 7;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
 	}
 
@@ -222,8 +220,7 @@ public class RfidMiddlec
 		this.SndStr[0] = 79;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
-		// Info is never written; the reply goes to Suppose.
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, Info, this.len);
 	}
 
 	public byte mifs_set_control_bit()
@@ -378,8 +375,7 @@ public class RfidMiddlec
 		this.SndStr[2] = Select_Code;
 		this.SndStr[3] = Bcnt;
 		this.len[0] = 4;
-		// SNR is never written; the reply goes to Suppose.
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, SNR, this.len);
 	}
 
 	public byte mifs_Cascselect(byte Select_Code, byte[] Snr)
@@ -443,8 +439,7 @@ public class RfidMiddlec
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Reg;
 		this.len[0] = 3;
-		// Value is never written; the reply goes to Suppose.
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, Value, this.len);
 	}
 
 	public byte quanotra_set_compass(byte[] psw)
@@ -463,8 +458,8 @@ public class RfidMiddlec
 	{
 		this.SndStr[0] = 177;
 		this.SndStr[1] = 1;
-		// The payload is always the single byte 20; psw is not read.
-		this.SndStr[2] = 20;
+		// The payload is the single byte of the password.
+		this.SndStr[2] = psw[0];
 		this.len[0] = 3;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
 	}
