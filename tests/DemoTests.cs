@@ -75,7 +75,10 @@ namespace Tests
         public void IButtonKeyAndSwipeAreShown()
         {
             Start();
-            Devices.Write("HDQ1.in", "01 56 34 12 00 00 00 9C");
+            Devices.Write("HDQ1.in", "01 56 34 12 00 00 00 9C");         // a wrong CRC: no key read
+            Devices.Pump(300);
+            Assert.DoesNotContain("FAMILY CODE", Log());
+            Devices.Write("HDQ1.in", "01 56 34 12 00 00 00 05");
             Seen("FAMILY CODE:1\r\nSerial Number:000000001193046\r\n");
             File.Delete(Devices.PathOf("HDQ1.in"));
             Seen("iButton disconnect...!");
@@ -106,10 +109,15 @@ namespace Tests
         public void PublishUserCardWritesMemberFlagAndMoney()
         {
             Start();
-            UserCard();
-            Assert.Equal("123456FFFFFFFFFF0000000000000000", RfidTests.Block(4));
+            UserCard();                                                  // the member number typed in: 123456
+            Assert.Equal("31323334353600000000000000000000", RfidTests.Block(4));
             Assert.Equal("11223344556677880000000000000000", RfidTests.Block(5));
             Assert.Equal("00000000FFFFFFFF0000000006F906F9", RfidTests.Block(6));
+
+            Devices.Field<TextBox>(f, "tbPubMemno").Text = "77";        // a shorter one leaves no digits over
+            Do("btRead", "");
+            Do("PublishUserCard", "Publish User Card ok!");
+            Assert.Equal("37370000000000000000000000000000", RfidTests.Block(4));
             Exit();
         }
 
@@ -119,7 +127,7 @@ namespace Tests
             Start();
             UserCard();
             Do("ReadCard", "Money: 0\r\n");
-            Assert.Contains("Card No.A1B2C3D4\r\nstart read...\r\nMem Card: 185286255255255255255000", Log());
+            Assert.Contains("Card No.A1B2C3D4\r\nstart read...\r\nMem Card: 495051525354" + new string('0', 34) + "\r\n", Log());
             Exit();
         }
 
@@ -159,6 +167,8 @@ namespace Tests
             Do("ReadManaCard", "read man card ok...");
             Devices.Field<TextBox>(f, "tbManaPass").Text = "111";
             Do("ReadManaCard", "Fail re:2");
+            Devices.Field<TextBox>(f, "tbManaPass").Text = "";
+            Do("ReadManaCard", "ManaPass must be a number");
             Exit();
         }
 
@@ -176,6 +186,18 @@ namespace Tests
         }
 
         [Fact]
+        public void TheCloseBoxEndsTheCardJobAndClosesTheReader()
+        {
+            Start();
+            File.Delete(Devices.PathOf("RID1.card"));
+            Devices.Click(f, "ReadCard");
+            var worker = Devices.Field<System.Threading.Thread>(f, "sThread");
+            f.Close();
+            Devices.WaitFor(() => !worker.IsAlive);
+            Assert.False(Devices.Field<Demo.RfidUpperc>(f, "rfidc").Active());
+        }
+
+        [Fact]
         public void CloseDeviceEndsTheJobAndOpenDeviceOpensAgain()
         {
             Start();
@@ -184,6 +206,41 @@ namespace Tests
             Do("Openport", "Open RFID Card Device OK!\r\n");
             Do("Openport", "RFID Card Device already open...");
             Exit();
+        }
+
+        [Fact]
+        public void RfidDriverEndsAtAWorkModeWithoutSteps()
+        {
+            Start();
+            var drv = new Demo.RFIDDriver(f);
+            drv.Start(Demo.RFIDDriver.WorkMode.DetectCard, Demo.RFIDDriver.WorkType.GetCardNo);
+            Devices.WaitFor(() => Devices.Field<System.Threading.Thread>(drv, "thdRFID") == null);
+            Devices.Pump(100);
+            Assert.EndsWith("RFID Card Device OK!\r\nUnknow Work Status : 2\r\n", Log());
+            Exit();
+        }
+
+        [Fact]
+        public void ReaderCommandsAnswerIntoTheCallersBuffers()
+        {
+            Devices.Fresh();
+            Devices.Write("RID1.card", RfidTests.Card("A1B2C3D4"));
+            var m = new Demo.RfidMiddlec();
+            Assert.Equal(0, m.mopenport());
+            byte[] info = new byte[10], snr = new byte[4];
+            Assert.Equal(0, m.mifs_get_info(info));
+            Assert.Equal("51524430310100000010", QUANOTRA.CovTool.HexString(info, 0, 10));
+            Assert.Equal(0, m.mifs_request(1, new byte[2]));
+            Assert.Equal(0, m.mifs_Cascanticoll(0x93, 0, snr));
+            Assert.Equal(new byte[] { 0xA1, 0xB2, 0xC3, 0xD4 }, snr);
+            Assert.Equal(0, m.mifs_select(snr, new byte[1]));
+            Assert.Equal(0, m.quanotra_psw_auth(0, 1, Enumerable.Repeat((byte)0xFF, 8).ToArray()));
+            Assert.Equal(0, m.mifs_increment(4, 0x12345));               // the whole value, not its low 16 bits
+            Assert.Equal(0, m.mifs_transfer(4));
+            Assert.Equal(0, m.mifs_decrement(4, 5));
+            Assert.Equal(0, m.mifs_transfer(4));
+            m.mcloseport();
+            Assert.Equal(QUANOTRA.CovTool.HexString(QUANOTRA.CovTool.MakeValue(1, 0, 100 + 0x12345 - 5), 0, 16), RfidTests.Block(4));
         }
 
         [Fact]

@@ -111,7 +111,9 @@ namespace Demo
 
   public bool Close()
   {
-	  // The handle is kept after closing, so a second Close passes an already-closed handle.
+	  // A second Close, or one after a failed Open, does nothing: the old handle value may belong
+	  // to another device by now.
+	  if(!isOpen) return false;
 	  isOpen = false;
 	  return CloseHandle(Handle);
   }

@@ -58,7 +58,13 @@ namespace Demo
 			{
 				crc = crc & buf[i];
 			}
-			return (crc == 0xff) ? false : true;
+			int chk = 0;
+			for(int i=1; i<9; i++)	// 1-wire CRC (x^8+x^5+x^4+1) over family, serial and CRC gives 0
+			{
+				for(int b=0; b<8; b++)
+					chk = (((chk ^ (buf[i] >> b)) & 1) != 0) ? (chk >> 1) ^ 0x8C : chk >> 1;
+			}
+			return (crc == 0xff || chk != 0) ? false : true;
 		}
 
 		private void ShowData()
@@ -82,6 +88,7 @@ namespace Demo
 			{
 				MessageBox.Show("Open iButton Device Error!");		// if error open device then exit
 				Close();
+				return;
 			}
 			else
 				ShowLog("Open iButton Device OK!\r\n");			// else show message
@@ -91,6 +98,7 @@ namespace Demo
 			{
 				MessageBox.Show("Open Mag Card Device Error!");		// if error open device then exit
 				Close();
+				return;
 			}
 			else
 				ShowLog("Open Mag Card Device OK!\r\n");			// else show message
@@ -99,6 +107,7 @@ namespace Demo
 			{
 				MessageBox.Show("Open Buzzer Device Error!");		// if error open device then exit
 				Close();
+				return;
 			} 
 			else
 				ShowLog("Open Buzzer Driver OK!\r\n");			// else show message
@@ -200,6 +209,10 @@ namespace Demo
 
 		private void Form1_Closed(object sender, System.EventArgs e)
 		{
+			if(sThread!=null)		// kill the card thread and close the reader, as Exit does
+				sThread.Abort();
+			if(rfidc.Active())
+				rfidc.ClosePort();
  			if(thd!=null)			// kill thread
 			{ 
  				thd.Abort(); 
@@ -370,7 +383,7 @@ namespace Demo
 						for(i=4;i<8;i++) sAuthKey[i] = Cardno[i-4];
 						des.des_enc(des.dc,sAuthKey,1);
 
- 						r=rfidc.PublishCardEcrflag(sAuthKey,pMemno,ecrflag);
+ 						r=rfidc.PublishCardEcrflag(sAuthKey,Memno,ecrflag);
 						if(r == 0) 
 						{
 							ShowLog("Publish User Card ok!\r\n");
@@ -407,6 +420,7 @@ namespace Demo
 				if(r==-1)
 				{ 
 					ShowLog("exit thread!\r\n");
+					sThread = null;		// the next button starts a new one
 					Thread.CurrentThread.Abort();
 				}
 				System.Threading.Thread.Sleep(100);
@@ -446,7 +460,13 @@ namespace Demo
 
 		private void ReadManaCard_Click_1(object sender, System.EventArgs e)
 		{ 
-			ManaPsw = Convert.ToUInt32 (tbManaPass.Text);
+			uint psw;
+			if(!UInt32.TryParse(tbManaPass.Text, out psw))
+			{
+				ShowLog("ManaPass must be a number\r\n");
+				return;
+			}
+			ManaPsw = psw;
 			ThreadNum=4;
 			if(sThread==null) 
 			{ 
@@ -468,6 +488,7 @@ namespace Demo
 		private void PublishUserCard_Click_1(object sender, System.EventArgs e)
 		{ 
 			string stemp = tbPubMemno.Text;
+			Array.Clear(Memno, 0, Memno.Length);	// no digits left over from a longer number
 			for(int i=0;i<stemp.Length;i++)
 			{
 				Memno[i] = Convert.ToByte(stemp[i]);

@@ -39,6 +39,7 @@ namespace Demo
                    logfilename = GetLogPath(); //如果用户传过来的参数为空，则使用默认的文件名。该文件名格式为"Log"+"时分秒".log
 
                }
+               if (fs != null) fs.Close(); // a second call closes the file of the first
                fs = new FileStream(logfilename, FileMode.OpenOrCreate);
                sw = new StreamWriter(fs);
            }
