@@ -77,11 +77,11 @@ namespace QUANOTRA
             #region getinfo
             byte[] buf = new byte[2];
             int size = 0;
-            // IOCTL 1 returns the column count and IOCTL 0 the row count, each as a 16-bit
+            // GETDOTCOL returns the column count and GETDOTROW the row count, each as a 16-bit
             // little-endian value.
-            SubLCD.IOControl(1, null, 0, buf, 2, ref size);
+            SubLCD.IOControl((int)SLD_IOCTRL.GETDOTCOL, null, 0, buf, 2, ref size);
             col = buf[0] | (buf[1] << 8);
-            SubLCD.IOControl(0, null, 0, buf, 2, ref size);
+            SubLCD.IOControl((int)SLD_IOCTRL.GETDOTROW, null, 0, buf, 2, ref size);
             row = buf[0] | (buf[1] << 8);
 
             _Width = col;
@@ -167,13 +167,13 @@ namespace QUANOTRA
         public void BackLightOff()
         {
             int size = 0;
-            // IOCTL 2 sets the backlight: 0 turns it off, 1 turns it on.
-            SubLCD.IOControl(2, new byte[1] { 0 }, 1, null, 0, ref size);
+            // LIGHT_OP sets the backlight: 0 turns it off, 1 turns it on.
+            SubLCD.IOControl((int)SLD_IOCTRL.LIGHT_OP, new byte[1] { 0 }, 1, null, 0, ref size);
         }
         public void BackLightOn()
         {
             int size = 0;
-            SubLCD.IOControl(2, new byte[1] { 1 }, 1, null, 0, ref size);
+            SubLCD.IOControl((int)SLD_IOCTRL.LIGHT_OP, new byte[1] { 1 }, 1, null, 0, ref size);
         }
         public void SetLCDContrast(int vref, int ratio)
         {
@@ -182,22 +182,22 @@ namespace QUANOTRA
             buf[0] = (byte)vref;
             buf[1] = (byte)ratio;
             int size = 0;
-            // IOCTL 3 takes either two bytes (vref, ratio) or one byte (gradient); values are cut
-            // to their low byte.
-            SubLCD.IOControl(3, buf, 2, null, 0, ref size);
+            // SET_CONTRAST takes either two bytes (vref, ratio) or one byte (gradient); values are
+            // cut to their low byte.
+            SubLCD.IOControl((int)SLD_IOCTRL.SET_CONTRAST, buf, 2, null, 0, ref size);
         }
         public void SetLCDContrast(int grad)
         {
             byte[] buf = new byte[1];
             buf[0] = (byte)grad;
             int size = 0;
-            SubLCD.IOControl(3, buf, 1, null, 0, ref size);
+            SubLCD.IOControl((int)SLD_IOCTRL.SET_CONTRAST, buf, 1, null, 0, ref size);
         }
         public bool GetLCDContrast(ref int grad)
         {
             byte[] buf = new byte[1];
             int size = 0;
-            if (SubLCD.IOControl(7, null, 0, buf, 1, ref size))
+            if (SubLCD.IOControl((int)SLD_IOCTRL.GET_CONTRAST, null, 0, buf, 1, ref size))
             {
                 grad = buf[0];
                 return true;
@@ -208,7 +208,7 @@ namespace QUANOTRA
         {
             byte[] buf = new byte[1];
             int size = 0;
-            if (SubLCD.IOControl(8, null, 0, buf, 1, ref size))
+            if (SubLCD.IOControl((int)SLD_IOCTRL.GET_CONTRAST_RANGE, null, 0, buf, 1, ref size))
             {
                 gradrange = buf[0];
                 return true;
@@ -241,9 +241,9 @@ namespace QUANOTRA
 
             int i = mode ? 1 : 0;
             CovTool.IntToByte(i, buf, 0);
-            // IOCTL 6 takes a four-byte flag, 1 for graphics and 0 for text, and the local mode is
-            // updated even if the call fails.
-            SubLCD.IOControl(6, buf, 4, null, 0, ref size);
+            // SET_GRAPHMODE takes a four-byte flag, 1 for graphics and 0 for text, and the local
+            // mode is updated even if the call fails.
+            SubLCD.IOControl((int)SLD_IOCTRL.SET_GRAPHMODE, buf, 4, null, 0, ref size);
             _GraphicsMode = mode;
         }
     }

@@ -88,7 +88,7 @@ namespace QUANOTRA
             int cnt = 0;
 
             //open device
-            m_CusTouch = new Device("TCH2:", 0xC0000000);
+            m_CusTouch = new Device("TCH2:", WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE);
             if (!m_CusTouch.Open())
             {
                 m_CusTouch = null;

@@ -757,60 +757,60 @@ namespace QUANOTRA
                 {
                     if (length >= ATRlen)
                         return RetCode.UNSUPPORTEDCARD;
-                    ibyte[i, 0].data = ATRbuf[length++];
-                    ibyte[i, 0].present = true;
+                    ibyte[i, (int)ATRIB.TAI].data = ATRbuf[length++];
+                    ibyte[i, (int)ATRIB.TAI].present = true;
                 }
                 if ((num_params & 0x20) != 0)
                 {
                     if (length >= ATRlen)
                         return RetCode.UNSUPPORTEDCARD;
-                    ibyte[i, 1].data = ATRbuf[length++];
-                    ibyte[i, 1].present = true;
+                    ibyte[i, (int)ATRIB.TBI].data = ATRbuf[length++];
+                    ibyte[i, (int)ATRIB.TBI].present = true;
                 }
                 if ((num_params & 0x40) != 0)
                 {
                     if (length >= ATRlen)
                         return RetCode.UNSUPPORTEDCARD;
-                    ibyte[i, 2].data = ATRbuf[length++];
-                    ibyte[i, 2].present = true;
+                    ibyte[i, (int)ATRIB.TCI].data = ATRbuf[length++];
+                    ibyte[i, (int)ATRIB.TCI].present = true;
                 }
                 if ((num_params & 0x80) == 0)
                     break;
 
                 if (length >= ATRlen)
                     return RetCode.UNSUPPORTEDCARD;
-                ibyte[i, 3].data = ATRbuf[length++];
-                ibyte[i, 3].present = true;
-                num_params = ibyte[i, 3].data;
+                ibyte[i, (int)ATRIB.TDI].data = ATRbuf[length++];
+                ibyte[i, (int)ATRIB.TDI].present = true;
+                num_params = ibyte[i, (int)ATRIB.TDI].data;
             }
 
             di = 1;
             fi = 1;
 
             //if the TA1 is here ...
-            if (ibyte[0, 0].present)
+            if (ibyte[0, (int)ATRIB.TAI].present)
             {
-                fi = (byte)((ibyte[0, 0].data >> 4) & 0x0F);  // Clock Rate Conversion Integer
-                di = (byte)(ibyte[0, 0].data & 0x0F);      // Bit rate Adjust Integer
+                fi = (byte)((ibyte[0, (int)ATRIB.TAI].data >> 4) & 0x0F);  // Clock Rate Conversion Integer
+                di = (byte)(ibyte[0, (int)ATRIB.TAI].data & 0x0F);      // Bit rate Adjust Integer
             }
 
             n = 0;
-            if (ibyte[0, 2].present)
-                n = ibyte[0, 2].data;
+            if (ibyte[0, (int)ATRIB.TCI].present)
+                n = ibyte[0, (int)ATRIB.TCI].data;
 
             t_protocol = 0;
             // TD1 exists only when T0 has bit 0x80 set. Without it, defaults apply and the match
             // step is skipped.
-            if (ibyte[0, 3].present)
+            if (ibyte[0, (int)ATRIB.TDI].present)
             {
-                t_protocol = (byte)(ibyte[0, 3].data & 0x0F);
+                t_protocol = (byte)(ibyte[0, (int)ATRIB.TDI].data & 0x0F);
 
                 //Match with reader capability...whether Fi and Di could match ...
                 if (!(sc_MatchReader((uint)Ftab[fi], (uint)Dtab[di])))
                 {
 					// TD1 bit 0x80 clear means no TD2 follows. Only then is a warm reset tried,
 					// with the defaults requested by PTS.
-					if ((ibyte[0, 3].data & 0x80) == 0)
+					if ((ibyte[0, (int)ATRIB.TDI].data & 0x80) == 0)
 					{
 						rs = sc_WarmReset();   
 						if (rs != RetCode.OK) 
@@ -849,8 +849,8 @@ namespace QUANOTRA
 
             #region cwt & bwt
             int bGT = 12;
-	        if (ibyte[1, 2].present)
-		        bGT += (int)ibyte[1, 2].data;
+	        if (ibyte[1, (int)ATRIB.TCI].present)
+		        bGT += (int)ibyte[1, (int)ATRIB.TCI].data;
 	        // Waiting time is 960 × (12 + TC1-level guard) × Fi / 372. Example: Fi 372 with no
 	        // extra guard gives 11520.
 	        para.bwt = para.cwt = (uint)((960 * bGT * (long)(para.fi)) / 372);

@@ -50,14 +50,14 @@ namespace QUANOTRA.Printer
             int cnt = 0;
 
             // Opens the device for read and write access.
-            Printer = new Device("PNT1:", 0xC0000000);
+            Printer = new Device("PNT1:", WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE);
             if (!Printer.Open())
             {
                 return false;
             }
-            // Control code 4 returns the print width in dots as a little-endian int. If the call
+            // GETDOTWIDTH returns the print width in dots as a little-endian int. If the call
             // fails, 384 dots is assumed.
-            if (Printer.IOControl(4, null, 0, buf, 4, ref cnt))
+            if (Printer.IOControl((int)PRN_IOCTRL.GETDOTWIDTH, null, 0, buf, 4, ref cnt))
             {
                 m_PrnWidth = CovTool.toInt(buf, 0);
             }
@@ -108,9 +108,9 @@ namespace QUANOTRA.Printer
             int cnt = 0;
             byte[] buf = new byte[4];
 
-            Printer.IOControl(7, buf, 4, null, 0, ref cnt);
+            Printer.IOControl((int)PRN_IOCTRL.GETSTATUS, buf, 4, null, 0, ref cnt);
 
-            // A zero first byte from control code 7 means the printer reports ready.
+            // A zero first byte from GETSTATUS means the printer reports ready.
             return (buf[0] == 0);
         }
 
@@ -119,14 +119,14 @@ namespace QUANOTRA.Printer
             int cnt = 0;
             byte[] buf = new byte[4];
 
-            Printer.IOControl(12, buf, 4, null, 0, ref cnt);
+            Printer.IOControl((int)PRN_IOCTRL.PAPER_STATUS, buf, 4, null, 0, ref cnt);
 
-            // A non-zero first byte from control code 12 means the paper is out.
+            // A non-zero first byte from PAPER_STATUS means the paper is out.
             return (buf[0] != 0);
         }
 
         /// <summary>
-        /// Sends a signed dot count through control code 1. The sign bit selects the feed
+        /// Sends a signed dot count through FEED. The sign bit selects the feed
         /// direction.
         /// </summary>
         static private bool Feed(int feed)
@@ -137,14 +137,14 @@ namespace QUANOTRA.Printer
 
             CovTool.IntToByte(feed, buf, 0);
 
-            return Printer.IOControl(1, buf, buf.Length, wb, 0, ref cnt);
+            return Printer.IOControl((int)PRN_IOCTRL.FEED, buf, buf.Length, wb, 0, ref cnt);
         }
 
         public static bool LineFeed(int feed)
         {
             // Clearing the sign bit always gives a forward feed, even when the caller passes a
             // negative count.
-            feed = feed & 0x7FFFFFFF;
+            feed = feed & int.MaxValue;
 
             return Feed(feed);
         }
@@ -233,7 +233,7 @@ namespace QUANOTRA.Printer
             byte[] buf = new byte[4];
 
             CovTool.IntToByte(ct, buf, 0);
-            Printer.IOControl(9, buf, buf.Length, null, 0, ref cnt);
+            Printer.IOControl((int)PRN_IOCTRL.SETAREACONSTRAST, buf, buf.Length, null, 0, ref cnt);
         }
 
         [DllImport("tvout.dll", EntryPoint = "DeInit")]

@@ -257,9 +257,9 @@ namespace QUANOTRA.RFID
 			ShowLog("Quanotra RFID Card Demo v1.000a\r\nCopyright © 2012 all right reserved\r\nDesigned by Alex Doe\r\n");
 
 			TimerCallback f = new TimerCallback(TimeOutProc);
-			// The timer is created stopped (-1, -1). TimeOutProc stops it again and sets the flag
+			// The timer is created stopped. TimeOutProc stops it again and sets the flag
 			// that RFIDMain polls.
-			tmr = new System.Threading.Timer(f, null, -1, -1);
+			tmr = new System.Threading.Timer(f, null, Timeout.Infinite, Timeout.Infinite);
 		}
 
 		public void SetLoopMode(bool loop) {
@@ -267,7 +267,7 @@ namespace QUANOTRA.RFID
 		}
 
 		void TimeOutProc(object state) {
-			tmr.Change(-1, -1);
+			tmr.Change(Timeout.Infinite, Timeout.Infinite);
 			TimeOut = true;
 		}
     public void SetBlockReadMode(BlockReadMode mode) {
@@ -642,7 +642,7 @@ namespace QUANOTRA.RFID
 					+"Waiting for Card....\r\n"
 					);
 				// Stops any running timer. It is armed again only when a card is found.
-				tmr.Change(-1, -1);
+				tmr.Change(Timeout.Infinite, Timeout.Infinite);
 				TimeOut=false;
 				Buzzer.SoundOut(RFIDReady);
 				WorkStep = JobStatus.WaitCard;
