@@ -4,7 +4,7 @@ namespace QUANOTRA
 {
     public static class Buzzer
     {
-        private static Device BuzDrv = new Device("BUZ1:", (uint)WINAPI.GENERIC_WRITE);
+        private static Device BuzDrv = new Device("BUZ1:", WINAPI.GENERIC_WRITE);
         private static bool IsOpen = false;
         public static bool Open()
         {

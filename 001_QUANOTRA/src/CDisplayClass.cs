@@ -28,7 +28,7 @@ namespace QUANOTRA
 
         public CDisplayClass()
         {
-            SubLCD = new Device("SLD1:", (uint)WINAPI.GENERIC_WRITE);
+            SubLCD = new Device("SLD1:", WINAPI.GENERIC_WRITE);
         }
 
         int bSize;

@@ -342,8 +342,8 @@ namespace QUANOTRA
                     FILE_ACCESS Access){
             // Packs the fields as DeviceType << 16, Access << 14, Function << 2, Method. For
             // example, type 0x22, function 0x800, method 0 and access 0 give 0x220000 | 0x2000 =
-            // 0x222000. Access is cut to a byte and DeviceType to 16 bits before shifting.
-            return (uint) ((uint)(ushort) DeviceType << 16 | (uint)(byte) Access << 14 | (uint) Function << 2 | (byte) Method);
+            // 0x222000.
+            return (uint)DeviceType << 16 | (uint)Access << 14 | (uint)Function << 2 | (byte)Method;
 
          }
 	}
@@ -543,8 +543,8 @@ namespace QUANOTRA
 			// and any field not written stays zero.
 			for(int i = 0; i < ENTRY_SIZE; i++)
 				System.Runtime.InteropServices.Marshal.WriteByte(
-                (System.IntPtr) (((IntPtr)rasEntry_).ToInt64()+ i)
-                ,(byte) 0x00); 
+                rasEntry_ + i
+                ,0x00); 
 		}
 
         /// <summary>
@@ -559,29 +559,29 @@ namespace QUANOTRA
 			System.Runtime.InteropServices.Marshal.WriteInt32(wPtr,ENTRY_SIZE);
 			// The name is written as UTF-16, two bytes per character. "GPRS" fills offsets 4 to
 			// 11.
-			wPtr = (IntPtr)((IntPtr)rasEntry_).ToInt64() + 4;	//szEntryName의 포인터위치
+			wPtr = rasEntry_ + 4;	//szEntryName의 포인터위치
 
 			// szEntryName설정
 			foreach(byte val in System.Text.Encoding.Unicode.GetBytes(connName_)) {
 				System.Runtime.InteropServices.Marshal.WriteByte(wPtr,val);
-				wPtr = (System.IntPtr) ((IntPtr)wPtr).ToInt64() + 1;
+				wPtr = wPtr + 1;
 			}
 
 			// The user name starts at offset 402 and the password at 916, both also UTF-16.
-			wPtr = (IntPtr)((IntPtr)rasEntry_).ToInt64() + 402;	//szUserName의 포인터위치
+			wPtr = rasEntry_ + 402;	//szUserName의 포인터위치
 
 			// szUserName설정
 			foreach(byte val in System.Text.Encoding.Unicode.GetBytes(userName_)) {
 				System.Runtime.InteropServices.Marshal.WriteByte(wPtr,val);
-				wPtr = (System.IntPtr) ((IntPtr)wPtr).ToInt64() + 1;
+				wPtr = wPtr + 1;
             }
 
-			wPtr = (IntPtr)((IntPtr)rasEntry_).ToInt64() + 916;	//szPassword의 포인터위치
+			wPtr = rasEntry_ + 916;	//szPassword의 포인터위치
 
 			// szPassword설정
 			foreach(byte val in System.Text.Encoding.Unicode.GetBytes(password_)) {
 				System.Runtime.InteropServices.Marshal.WriteByte(wPtr,val);
-				wPtr = (System.IntPtr) ((IntPtr)wPtr).ToInt64() + 1;
+				wPtr = wPtr + 1;
 			}
 		}
 

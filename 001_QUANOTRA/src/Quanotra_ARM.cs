@@ -390,7 +390,7 @@ namespace QUANOTRA
             byte[] cmd;
             int ret;
             cmd = new byte[1];
-            cmd[0] = (byte)1;
+            cmd[0] = 1;
             ret = 0;
             PwrDrawer.IOControl((int)PKD_IOCTRL.SET_GPRS_POWER_CONTROL, cmd, 1, null, 0, ref ret);  
         }

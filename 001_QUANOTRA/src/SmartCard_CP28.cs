@@ -262,7 +262,7 @@ namespace QUANOTRA
 
             // Allowed lengths: 5 for case 1 or 2, P3+5 for case 3, and P3+6 for case 4 with a
             // trailing Le. Example: P3 = 2 allows 5, 7 or 8.
-            if (len != 5 && len != (int)(buf[4]+5) && len != (int)(buf[4]+6))
+            if (len != 5 && len != buf[4]+5 && len != buf[4]+6)
                 return RetCode.CMD;
 
             inlen = 0;
@@ -378,9 +378,7 @@ namespace QUANOTRA
                 PDEBUG("dbg card is no ready \r\n");
                 return rs;
             }
-            rs = sc_T0_SendCommand(send, len, recv, ref count);
-
-            return rs;
+            return sc_T0_SendCommand(send, len, recv, ref count);
         }
 
         /// <summary>
@@ -631,8 +629,6 @@ namespace QUANOTRA
 
         private RetCode sc_WarmReset()
         {
-            RetCode rs = RetCode.OK;
-
             sc_DeactivateCard();
 
             // 适当的延时
@@ -640,9 +636,7 @@ namespace QUANOTRA
 
             sc_ActivateCard();
 
-            rs = sc_ATRCheck();
-
-            return rs;
+            return sc_ATRCheck();
         }
 
         private RetCode sc_ATRCheck()
@@ -660,11 +654,11 @@ namespace QUANOTRA
             conv = 0;
             // 0x03 is treated as inverse convention, but the next check still rejects it because
             // it is neither 0x3B nor 0x3F.
-            if (y == (byte)0x03)
+            if (y == 0x03)
             {
                 conv = 1;
             }
-            if (y != (byte)0x3B && y != (byte)0x3F)
+            if (y != 0x3B && y != 0x3F)
                 return RetCode.UNSUPPORTEDCARD;
 
             c = ATRbuf[Length++];
@@ -835,10 +829,10 @@ namespace QUANOTRA
 
 
             /* set to record FiDi which are used to program speed*/
-            (para.fi) = (uint)Ftab[fi];
-            (para.di) = (uint)Dtab[di];
-            (para.t) = (uint)t_protocol;
-            (para.n) = (uint)n;
+            para.fi = (uint)Ftab[fi];
+            para.di = (uint)Dtab[di];
+            para.t = t_protocol;
+            para.n = n;
             #endregion
 
             if (t_protocol != 0)
@@ -850,7 +844,7 @@ namespace QUANOTRA
             #region cwt & bwt
             int bGT = 12;
 	        if (ibyte[1, (int)ATRIB.TCI].present)
-		        bGT += (int)ibyte[1, (int)ATRIB.TCI].data;
+		        bGT += ibyte[1, (int)ATRIB.TCI].data;
 	        // Waiting time is 960 × (12 + TC1-level guard) × Fi / 372. Example: Fi 372 with no
 	        // extra guard gives 11520.
 	        para.bwt = para.cwt = (uint)((960 * bGT * (long)(para.fi)) / 372);
@@ -887,9 +881,7 @@ namespace QUANOTRA
             if (rs != RetCode.OK)
                 return rs;
 
-            rs = sc_ParseATR();
-
-            return rs;
+            return sc_ParseATR();
         }
 
         public RetCode sc_TestCardReady()

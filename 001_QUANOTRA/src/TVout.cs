@@ -39,7 +39,7 @@ namespace QUANOTRA
             {
                 Microsoft.Win32.RegistryKey r = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Drivers\Display\DDIPU\DI1", false);
  
-                DisplayType type = (DisplayType)(int)Convert.ToUInt32(r.GetValue("PanelType", 0));
+                DisplayType type = (DisplayType)Convert.ToUInt32(r.GetValue("PanelType", 0));
 
                 switch (type)
                 {

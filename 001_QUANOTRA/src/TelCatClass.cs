@@ -17,7 +17,7 @@ namespace QUANOTRA
         private bool m_run = true;
         public TelCatClass()
         {
-            telcat = new Device("CAT1:", (uint)(WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE));
+            telcat = new Device("CAT1:", WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE);
         }
         public bool open()
         {

@@ -22,16 +22,16 @@ namespace QUANOTRA
 
         private ManualResetEvent Enable = new ManualResetEvent(false);
 
-        public ushort[] SoundOK = (ushort[])new ushort[]{
+        public ushort[] SoundOK = new ushort[]{
                                    1, 3400, 100, 40        };
 
-        public ushort[] SoundReady = (ushort[])new ushort[]{
+        public ushort[] SoundReady = new ushort[]{
                                     2, 1600,  60,  40,     
                                     1, 2400, 200,  40       };
 
         public iButtonClass()
         {
-            iButton = new Device("HDQ1:", (uint)(WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE));
+            iButton = new Device("HDQ1:", WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE);
 
             {
                 int i;

@@ -256,10 +256,9 @@ namespace QUANOTRA.RFID
       tbLog = tb;
 			ShowLog("Quanotra RFID Card Demo v1.000a\r\nCopyright © 2012 all right reserved\r\nDesigned by Alex Doe\r\n");
 
-			TimerCallback f = new TimerCallback(TimeOutProc);
 			// The timer is created stopped. TimeOutProc stops it again and sets the flag
 			// that RFIDMain polls.
-			tmr = new System.Threading.Timer(f, null, Timeout.Infinite, Timeout.Infinite);
+			tmr = new System.Threading.Timer(new TimerCallback(TimeOutProc), null, Timeout.Infinite, Timeout.Infinite);
 		}
 
 		public void SetLoopMode(bool loop) {
@@ -764,7 +763,7 @@ namespace QUANOTRA.RFID
     public RetCode Command(CommandCode code, byte len, byte[] buf) {
       inBuf[0] = 0;
   	  inBuf[1] = (byte)code;
-      inBuf[2] = (byte)len;
+      inBuf[2] = len;
       // The request is DataLen bytes: 3 header bytes plus at most 22 data bytes. Larger lengths
       // are refused before anything is sent. The check runs after inBuf[2] is already set.
       if (len > 22) {
@@ -776,8 +775,7 @@ namespace QUANOTRA.RFID
 
         // The reader reply carries its status in byte 1, its data length in byte 2, and its data
         // from byte 3 on. GetRead and GetHexData depend on this layout.
-        RetCode rc = (RetCode)OutBuf[1];
-        return rc;
+        return (RetCode)OutBuf[1];
     }
 
     public void TurnOff() {
