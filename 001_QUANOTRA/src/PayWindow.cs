@@ -40,10 +40,10 @@ namespace QUANOTRA
         private Pen pen = new Pen(Color.Blue);
         public String[] Text = new String[2];
 
-        private const string UseFontName = "Arail";
-        private Font payfn3 = new Font("Arail", 26, FontStyle.Bold);
-        private Font payfn1 = new Font("Arail", 20, FontStyle.Bold);
-        private Font payfn2 = new Font("Arail", 16, FontStyle.Bold);
+        private const string UseFontName = "Arial";
+        private Font payfn3 = new Font(UseFontName, 26, FontStyle.Bold);
+        private Font payfn1 = new Font(UseFontName, 20, FontStyle.Bold);
+        private Font payfn2 = new Font(UseFontName, 16, FontStyle.Bold);
         private Brush paybr = new SolidBrush(Color.White);
         private Bitmap bmp;
         private Graphics gr;

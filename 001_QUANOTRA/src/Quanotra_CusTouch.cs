@@ -95,15 +95,15 @@ namespace QUANOTRA
                 return false;
             }
             //ENABLE_TOUCHPANEL
-            bool i = m_CusTouch.IOControl((int)IOCTL_TOUCH.ENABLE_TOUCHPANEL, null, 0, null, 0, ref cnt);
-            if (i == false)
+            bool ok = m_CusTouch.IOControl((int)IOCTL_TOUCH.ENABLE_TOUCHPANEL, null, 0, null, 0, ref cnt);
+            if (ok == false)
             {
                     m_CusTouch.Close();
                     return false;
             }
             //GET_TOUCH_PROPS
-            i = m_CusTouch.IOControl((int)IOCTL_TOUCH.GET_TOUCH_PROPS, null, 0, m_touch_props_buf, m_touch_props_buf.Length, ref cnt);
-            if (i == false)
+            ok = m_CusTouch.IOControl((int)IOCTL_TOUCH.GET_TOUCH_PROPS, null, 0, m_touch_props_buf, m_touch_props_buf.Length, ref cnt);
+            if (ok == false)
             {
                     m_CusTouch.Close();
                     return false;

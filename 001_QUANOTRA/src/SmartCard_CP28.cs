@@ -662,7 +662,7 @@ namespace QUANOTRA
                 return RetCode.UNSUPPORTEDCARD;
 
             c = ATRbuf[Length++];
-            bool allky = false;
+            bool tckPresent = false;
             bool tdEnd = false;
 
             // k is the historical byte count from T0. The loop steps over TA, TB and TC through
@@ -681,9 +681,9 @@ namespace QUANOTRA
                     if (Length >= ATRlen)
                         break;
                     c = ATRbuf[Length++];
-                    // allky ends up reflecting only the last TD read. A nonzero protocol there
+                    // tckPresent ends up reflecting only the last TD read. A nonzero protocol there
                     // means TCK is present and is checked below.
-                    allky = ((c & 0x0f) != 0);
+                    tckPresent = ((c & 0x0f) != 0);
                 }
                 else
                 {
@@ -699,7 +699,7 @@ namespace QUANOTRA
                 return RetCode.UNSUPPORTEDCARD;
             }
 
-            if (allky)
+            if (tckPresent)
             {
                 tck = 0;
                 // TCK check: the XOR of T0 through TCK must be 0. TS is excluded.

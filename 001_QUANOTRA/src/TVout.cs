@@ -210,7 +210,7 @@ namespace QUANOTRA
         private static int m_mqfsz = 20;  /// text font size
 
         static Bitmap[] Msgbmp = null;
-        static Graphics marqeegr = null;
+        static Graphics marqueegr = null;
         static Bitmap marqueebmp = null;
         static int MsgCount;
         private static Thread marqueethd = null;
@@ -235,8 +235,8 @@ namespace QUANOTRA
             Brush bt = new SolidBrush(ForeColor);
 
             marqueebmp = new Bitmap(m_mqw, m_mqh, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            marqeegr = Graphics.FromImage(marqueebmp);
-            marqeegr.Clear(BackColor);
+            marqueegr = Graphics.FromImage(marqueebmp);
+            marqueegr.Clear(BackColor);
             TVout.TvDrawImage(marqueebmp, m_mqx, m_mqy, m_mqw, m_mqh);
 
             //init draw message
@@ -245,7 +245,7 @@ namespace QUANOTRA
                 // Each message bitmap holds the text plus one window width of blank space on each
                 // side. The message therefore scrolls in from the right and fully off to the left.
                 // A 200-pixel text in a 480-pixel window gives a width of 1160.
-                int w = (int)marqeegr.MeasureString(TestMsg[i], f).Width + m_mqw * 2;
+                int w = (int)marqueegr.MeasureString(TestMsg[i], f).Width + m_mqw * 2;
                 int h = m_mqh;
                 Msgbmp[i] = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                 using (Graphics g = Graphics.FromImage(Msgbmp[i]))
@@ -280,7 +280,7 @@ namespace QUANOTRA
                 start_x = 0;
                 while (true)
                 {
-                    marqeegr.DrawImage(Msgbmp[msg], new Rectangle(0, 0, m_mqw, Msgbmp[msg].Height), new Rectangle(start_x, 0, m_mqw, Msgbmp[msg].Height), GraphicsUnit.Pixel);
+                    marqueegr.DrawImage(Msgbmp[msg], new Rectangle(0, 0, m_mqw, Msgbmp[msg].Height), new Rectangle(start_x, 0, m_mqw, Msgbmp[msg].Height), GraphicsUnit.Pixel);
                     TvDrawImage(marqueebmp, m_mqx, m_mqy, m_mqw, m_mqh);
                     start_x++;
                     // The scroll ends when the window reaches the bitmap's right edge. In the
