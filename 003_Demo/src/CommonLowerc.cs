@@ -79,7 +79,7 @@ public class CommonLowerc
 	/// </summary>
 	public int SendPackage(byte Stx, byte[] SndStrA, byte[] buf, int[] len)
 	{
-		int i,j;
+		int i;
 		byte status;
 		int slen;
 		string ss="";

@@ -27,8 +27,8 @@ namespace Demo
 		byte[] pMemno = {0x12,0x34,0x56,0xFF,0xFF,0xFF,0xFF,0xFF};
 		byte[] ManaMemno = {0x99,0x91,0x23,0x45,0x6F,0xFF,0xFF,0xFF};
 
-		Device  iButton = new Device("HDQ1:", 0xC0000000);	// GENERIC_READ | GENERIC_WRITE
-		Device  MagCard = new Device("MAG1:", 0x80000000);	// GENERIC_READ
+		Device  iButton = new Device("HDQ1:", WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE);
+		Device  MagCard = new Device("MAG1:", WINAPI.GENERIC_READ);
 
 		Thread thd = null;
 		Thread Magthd = null;
@@ -265,7 +265,7 @@ namespace Demo
 							for(i=0;i<40;i++) 
 								s+=Memno[i].ToString();
 							ShowLog("Mem Card: " + s + "\r\n");
-							ShowLog("Money: " + ((uint)Money[0]).ToString() + "\r\n");
+							ShowLog("Money: " + Money[0].ToString() + "\r\n");
 							ThreadNum = 10;
 						}
 						else{

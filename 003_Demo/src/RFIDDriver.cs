@@ -284,7 +284,7 @@ namespace Demo
             // The request frame is always sent as a full DataLen bytes; the reply status is read
             // from OutBuf[1]. If the device call itself fails, MI_UNKNOWN_COMMAND is returned
             // rather than a reader status.
-            if( RfidCard.IOControl( 0x01, inBuf, DataLen, OutBuf, DataLen, ref rsize ) )
+            if( RfidCard.IOControl( (int)IOCtrl.ReadCard, inBuf, DataLen, OutBuf, DataLen, ref rsize ) )
                 ret = (RetCode)OutBuf[1];
 
             return ret;
@@ -293,7 +293,7 @@ namespace Demo
         public void TurnOff()
         {
             rsize = 0;
-            RfidCard.IOControl(0x02, null, 0, null, 0, ref rsize);
+            RfidCard.IOControl((int)IOCtrl.Turn_OFF, null, 0, null, 0, ref rsize);
         }
 
         public bool GetInfo(ref int SerialNo, ref string ProductClassCode, ref string DriverVersion)
@@ -400,11 +400,11 @@ namespace Demo
             // stays "unknow".
             if (TagType[1] == 0x00)
             {
-                if (TagType[0] == (byte)0x04)
+                if (TagType[0] == 0x04)
                 {
                     CardType = "S50";
                 }
-                if (TagType[0] == (byte)0x02)
+                if (TagType[0] == 0x02)
                 {
                     CardType = "S70";
                 }
@@ -417,10 +417,9 @@ namespace Demo
         private RetCode mifs_select()
         {
 
-            RetCode ret = Command(CommandCode.Select, (byte)4, SNR);
+            RetCode ret = Command(CommandCode.Select, 4, SNR);
             if (ret == RetCode.MI_OK)
             {
-                int len = OutBuf[2];
                 // The size is the first data byte of the select reply.
                 CardSize = OutBuf[3];
             }
@@ -431,7 +430,7 @@ namespace Demo
 
     public static class Buzzer
     {
-        private static Device BuzDrv = new Device("BUZ1:", 0x40000000u);
+        private static Device BuzDrv = new Device("BUZ1:", WINAPI.GENERIC_WRITE);
         private static bool IsOpen = false;
         public static bool Open()
         {

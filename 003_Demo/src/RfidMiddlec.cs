@@ -78,7 +78,7 @@ public class RfidMiddlec
 
 	public byte mifs_request(byte mode, byte[] TagType)
 	{
-		this.SndStr[0] = 65;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Request;
 		this.SndStr[1] = 1;
 		this.SndStr[2] = mode;
 		this.len[0] = 3;
@@ -88,7 +88,7 @@ public class RfidMiddlec
 
 	public byte mifs_Anticoll(byte Bcnt, byte[] SNR)
 	{
-		this.SndStr[0] = 66;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Anticoll;
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Bcnt;
 		this.len[0] = 3;
@@ -97,7 +97,7 @@ public class RfidMiddlec
 
 	public byte mifs_select(byte[] Snr, byte[] Size)
 	{
-		this.SndStr[0] = 67;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Select;
 		this.SndStr[1] = 4;
 		for (int i = 0; i < 4; i++)
 		{
@@ -110,7 +110,7 @@ public class RfidMiddlec
 
 	public byte mifs_Authentication(byte Mode, byte SecNr)
 	{
-		this.SndStr[0] = 68;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Authentication;
 		this.SndStr[1] = 2;
 		this.SndStr[2] = Mode;
 		this.SndStr[3] = SecNr;
@@ -122,7 +122,7 @@ public class RfidMiddlec
 
 	public byte mifs_halt()
 	{
-		this.SndStr[0] = 69;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Halt;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
@@ -130,7 +130,7 @@ public class RfidMiddlec
 
 	public byte mifs_Read(byte Adr, byte[] Data)
 	{
-		this.SndStr[0] = 70;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Read;
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Adr;
 		this.len[0] = 3;
@@ -139,7 +139,7 @@ public class RfidMiddlec
 
 	public byte mifs_Write(byte Adr, byte[] Data)
 	{
-		this.SndStr[0] = 71;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Write;
 		this.SndStr[1] = 17;
 		this.SndStr[2] = Adr;
 		for (int i = 0; i < 16; i++)
@@ -154,7 +154,7 @@ public class RfidMiddlec
 
 	public byte mifs_increment(byte Adr, long Value)
 	{
-		this.SndStr[0] = 72;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Increment;
 		this.SndStr[1] = 5;
 		this.SndStr[2] = Adr;
 		// The low 32 bits of Value follow the address, low byte first, as the reader takes them.
@@ -166,7 +166,7 @@ public class RfidMiddlec
 
 	public byte mifs_decrement(byte Adr, long Value)
 	{
-		this.SndStr[0] = 73;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Decrement;
 		this.SndStr[1] = 5;
 		this.SndStr[2] = Adr;
 		CovTool.UIntToByte((uint)Value, this.SndStr, 3);
@@ -176,7 +176,7 @@ public class RfidMiddlec
 
 	public byte mifs_restore(byte Adr)
 	{
-		this.SndStr[0] = 74;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Resore;
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Adr;
 		this.len[0] = 3;
@@ -185,7 +185,7 @@ public class RfidMiddlec
 
 	public byte mifs_transfer(byte Adr)
 	{
-		this.SndStr[0] = 75;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Transfer;
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Adr;
 		this.len[0] = 3;
@@ -194,7 +194,7 @@ public class RfidMiddlec
 
 	public byte mifs_load_key(byte Mode, byte SecNr, byte[] Nkey)
 	{
-		this.SndStr[0] = 76;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.LoadKey;
 		this.SndStr[1] = 8;
 		this.SndStr[2] = Mode;
 		this.SndStr[3] = SecNr;
@@ -208,7 +208,7 @@ public class RfidMiddlec
 
 	public byte mifs_reset(byte Msec)
 	{
-		this.SndStr[0] = 78;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Reset;
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Msec;
 		this.len[0] = 3;
@@ -217,7 +217,7 @@ public class RfidMiddlec
 
 	public byte mifs_get_info(byte[] Info)
 	{
-		this.SndStr[0] = 79;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.GetInfo;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
 		return this.SendPackageA(32, this.SndStr, Info, this.len);
@@ -225,7 +225,7 @@ public class RfidMiddlec
 
 	public byte mifs_set_control_bit()
 	{
-		this.SndStr[0] = 80;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.SetControlBit;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
@@ -233,7 +233,7 @@ public class RfidMiddlec
 
 	public byte mifs_clr_control_bit()
 	{
-		this.SndStr[0] = 81;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.ClrControlBit;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
@@ -241,7 +241,7 @@ public class RfidMiddlec
 
 	public byte mifs_set_config()
 	{
-		this.SndStr[0] = 82;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Config;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
@@ -249,7 +249,7 @@ public class RfidMiddlec
 
 	public byte mifs_check_write(byte[] Snr, byte Authenmode, byte Adr, byte[] Data)
 	{
-		this.SndStr[0] = 83;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.CheckWrite;
 		this.SndStr[1] = 22;
 		for (int i = 0; i < 4; i++)
 		{
@@ -269,7 +269,7 @@ public class RfidMiddlec
 
 	public byte mifs_buzzer(byte Frequence, byte Opentm, byte Closetm, byte Repcnt)
 	{
-		this.SndStr[0] = 96;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Buzzer;
 		this.SndStr[1] = 4;
 		this.SndStr[2] = Frequence;
 		this.SndStr[3] = Opentm;
@@ -281,7 +281,7 @@ public class RfidMiddlec
 
 	public byte mifs_read_E2(byte Adr, byte Lengthe, byte[] Data)
 	{
-		this.SndStr[0] = 97;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.ReadE2;
 		this.SndStr[1] = 2;
 		this.SndStr[2] = Adr;
 		this.SndStr[3] = Lengthe;
@@ -291,13 +291,13 @@ public class RfidMiddlec
 
 	public byte mifs_write_E2(byte Adr, byte Lengthe, byte[] Data)
 	{
-		this.SndStr[0] = 98;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.WriteE2;
 		// Lengthe plus 2 wraps past 255. Any Lengthe above 20 makes len[0] exceed 22, so
 		// SendPackage returns 1 without sending.
 		this.SndStr[1] = (byte)(Lengthe + 2);
 		this.SndStr[2] = Adr;
 		this.SndStr[3] = Lengthe;
-		for (int i = 0; i < (int)Lengthe; i++)
+		for (int i = 0; i < Lengthe; i++)
 		{
 			this.SndStr[i + 4] = Data[i];
 		}
@@ -308,7 +308,7 @@ public class RfidMiddlec
 
 	public byte mifs_close()
 	{
-		this.SndStr[0] = 63;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Close;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
@@ -316,18 +316,18 @@ public class RfidMiddlec
 
 	public byte mifs_value(byte mode, byte Adr, long Value, byte Trans_Adr)
 	{
-		this.SndStr[0] = 112;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Value;
 		this.SndStr[1] = 7;
 		this.SndStr[2] = mode;
 		this.SndStr[3] = Adr;
 		// Value is sent as 4 bytes, high byte first. For example, 0x01020304 becomes 01 02 03 04.
 		// Bits above 32 are dropped.
 		this.SndStr[4] = (byte)(Value >> 24);
-		long templong = Value - (long)this.SndStr[4] * 16777216L;
+		long templong = Value - this.SndStr[4] * 16777216L;
 		this.SndStr[5] = (byte)(templong >> 16);
-		templong -= (long)this.SndStr[5] * 65536L;
+		templong -= this.SndStr[5] * 65536L;
 		this.SndStr[6] = (byte)(templong >> 8);
-		this.SndStr[7] = (byte)(templong - (long)this.SndStr[6] * 256L);
+		this.SndStr[7] = (byte)(templong - this.SndStr[6] * 256L);
 		this.SndStr[8] = Trans_Adr;
 		this.len[0] = 9;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
@@ -335,7 +335,7 @@ public class RfidMiddlec
 
 	public byte mifs_Anticoll2(byte Encoll, byte Bcnt, byte[] SNR)
 	{
-		this.SndStr[0] = 113;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Anticoll2;
 		this.SndStr[1] = 2;
 		this.SndStr[2] = Encoll;
 		this.SndStr[3] = Bcnt;
@@ -345,7 +345,7 @@ public class RfidMiddlec
 
 	public byte mifs_Authentication2(byte Mode, byte SecNr, byte KeyNr)
 	{
-		this.SndStr[0] = 114;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Authentication2;
 		this.SndStr[1] = 3;
 		this.SndStr[2] = Mode;
 		this.SndStr[3] = SecNr;
@@ -356,7 +356,7 @@ public class RfidMiddlec
 
 	public byte mifs_Authentication3(byte Mode, byte SecNr, byte[] Key)
 	{
-		this.SndStr[0] = 115;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.AuthKey;
 		this.SndStr[1] = 8;
 		this.SndStr[2] = Mode;
 		this.SndStr[3] = SecNr;
@@ -370,7 +370,7 @@ public class RfidMiddlec
 
 	public byte mifs_Cascanticoll(byte Select_Code, byte Bcnt, byte[] SNR)
 	{
-		this.SndStr[0] = 116;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.CascAnticoll;
 		this.SndStr[1] = 2;
 		this.SndStr[2] = Select_Code;
 		this.SndStr[3] = Bcnt;
@@ -380,7 +380,7 @@ public class RfidMiddlec
 
 	public byte mifs_Cascselect(byte Select_Code, byte[] Snr)
 	{
-		this.SndStr[0] = 117;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.CascSelect;
 		this.SndStr[1] = 5;
 		this.SndStr[2] = Select_Code;
 		for (int i = 0; i < 4; i++)
@@ -396,7 +396,7 @@ public class RfidMiddlec
 	/// </summary>
 	public byte mifs_ULwrite(byte Adr, byte[] Data, byte Sak)
 	{
-		this.SndStr[0] = 118;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.ULWrite;
 		this.SndStr[1] = 5;
 		this.SndStr[2] = Adr;
 		for (int i = 0; i < 4; i++)
@@ -409,23 +409,23 @@ public class RfidMiddlec
 
 	public byte mifs_valueDebit(byte mode, byte Adr, long Value)
 	{
-		this.SndStr[0] = 119;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.ValueDebit;
 		this.SndStr[1] = 6;
 		this.SndStr[2] = mode;
 		this.SndStr[3] = Adr;
 		this.SndStr[4] = (byte)(Value >> 24);
-		long templong = Value - (long)this.SndStr[4] * 16777216L;
+		long templong = Value - this.SndStr[4] * 16777216L;
 		this.SndStr[5] = (byte)(templong >> 16);
-		templong -= (long)this.SndStr[5] * 65536L;
+		templong -= this.SndStr[5] * 65536L;
 		this.SndStr[6] = (byte)(templong >> 8);
-		this.SndStr[7] = (byte)(templong - (long)this.SndStr[6] * 256L);
+		this.SndStr[7] = (byte)(templong - this.SndStr[6] * 256L);
 		this.len[0] = 8;
 		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
 	}
 
 	public byte mifs_write_reg(byte Reg, byte Value)
 	{
-		this.SndStr[0] = 61;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.WriteReg1;
 		this.SndStr[1] = 2;
 		this.SndStr[2] = Reg;
 		this.SndStr[3] = Value;
@@ -435,7 +435,7 @@ public class RfidMiddlec
 
 	public byte mifs_read_reg(byte Reg, byte[] Value)
 	{
-		this.SndStr[0] = 62;
+		this.SndStr[0] = (byte)RFIDDriver.CommandCode.ReadReg1;
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Reg;
 		this.len[0] = 3;
