@@ -66,7 +66,7 @@ namespace Tests
         {
             Start();
             Assert.Equal("Open iButton Device OK!\r\nOpen Mag Card Device OK!\r\nOpen Buzzer Driver OK!\r\nOpen RFID Card Device OK!\r\n", Log());
-            Do("btRead", "");
+            Do("btClearLog", "");
             Assert.Equal("", Log());
             Exit();
         }
@@ -115,7 +115,7 @@ namespace Tests
             Assert.Equal("00000000FFFFFFFF0000000006F906F9", RfidTests.Block(6));
 
             Devices.Field<TextBox>(f, "tbPubMemno").Text = "77";        // a shorter one leaves no digits over
-            Do("btRead", "");
+            Do("btClearLog", "");
             Do("PublishUserCard", "Publish User Card ok!");
             Assert.Equal("37370000000000000000000000000000", RfidTests.Block(4));
             Exit();
@@ -139,7 +139,7 @@ namespace Tests
             Do("ReadCard", "Money: 0\r\n");
             Do("WriteCard", "WriteCard Ok...");
             Assert.Equal("11223344556677880100000000000000", RfidTests.Block(5));   // Opsn counted up
-            Do("btRead", "");
+            Do("btClearLog", "");
             Do("ReadCard", "Money: 1000\r\n");
             Exit();
         }

@@ -29,7 +29,7 @@ namespace Demo
 		{
 			this.tabControl1 = new System.Windows.Forms.TabControl();
 			this.tabPage1 = new System.Windows.Forms.TabPage();
-			this.btRead = new System.Windows.Forms.Button();
+			this.btClearLog = new System.Windows.Forms.Button();
 			this.panel3 = new System.Windows.Forms.Panel();
 			this.tbLog = new System.Windows.Forms.TextBox();
 			this.btExit = new System.Windows.Forms.Button();
@@ -78,7 +78,7 @@ namespace Demo
 			// 
 			// tabPage1
 			// 
-			this.tabPage1.Controls.Add(this.btRead);
+			this.tabPage1.Controls.Add(this.btClearLog);
 			this.tabPage1.Controls.Add(this.panel3);
 			this.tabPage1.Controls.Add(this.btExit);
 			this.tabPage1.Controls.Add(this.label8);
@@ -114,15 +114,15 @@ namespace Demo
 			this.tabPage1.Text = "RFID Demo";
 			this.tabPage1.Click += new System.EventHandler(this.tabPage1_Click);
 			// 
-			// btRead
+			// btClearLog
 			// 
-			this.btRead.Font = new System.Drawing.Font("Arial", 12F, System.Drawing.FontStyle.Regular);
-			this.btRead.Location = new System.Drawing.Point(261, 347);
-			this.btRead.Name = "btRead";
-			this.btRead.Size = new System.Drawing.Size(121, 41);
-			this.btRead.TabIndex = 87;
-			this.btRead.Text = "Clear Log";
-			this.btRead.Click += new System.EventHandler(this.btRead_Click);
+			this.btClearLog.Font = new System.Drawing.Font("Arial", 12F, System.Drawing.FontStyle.Regular);
+			this.btClearLog.Location = new System.Drawing.Point(261, 347);
+			this.btClearLog.Name = "btClearLog";
+			this.btClearLog.Size = new System.Drawing.Size(121, 41);
+			this.btClearLog.TabIndex = 87;
+			this.btClearLog.Text = "Clear Log";
+			this.btClearLog.Click += new System.EventHandler(this.btClearLog_Click);
 			// 
 			// panel3
 			// 
@@ -438,7 +438,7 @@ namespace Demo
 		private System.Windows.Forms.Label label1;
 		private System.Windows.Forms.TextBox tbCardno;
 		private System.Windows.Forms.Button btExit;
-		private System.Windows.Forms.Button btRead;
+		private System.Windows.Forms.Button btClearLog;
 		private System.Windows.Forms.Panel panel3;
 		private System.Windows.Forms.TextBox tbLog;
 	}

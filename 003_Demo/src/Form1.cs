@@ -142,11 +142,11 @@ namespace Demo
 		{
 			while(true)	
 			{
-				bool i = ReadSerialNo();
+				bool read_ok = ReadSerialNo();
 
 				if(Connect)
 				{
-					if(i == false)				// check now state
+					if(read_ok == false)				// check now state
 					{
 						ShowLog("iButton disconnect...!\r\n");	
 						Connect = false;
@@ -154,7 +154,7 @@ namespace Demo
 				}
 				else
 				{
-					if( i == true) 
+					if( read_ok == true) 
 					{
 						ShowData();			// show device serial code
 						Connect = true;
@@ -202,7 +202,7 @@ namespace Demo
 			this.Close();			// close program
 		}
 
-		private void btRead_Click(object sender, System.EventArgs e) 	// Clear Log
+		private void btClearLog_Click(object sender, System.EventArgs e) 	// Clear Log
 		{			
 			tbLog.Text="";
 		}
@@ -230,7 +230,7 @@ namespace Demo
 		
 		RfidUpperc  rfidc = new RfidUpperc();
 
-		private void excuteproc( )	// Rfid device work flow
+		private void executeproc( )	// Rfid device work flow
 		{ 
 			int r = 0;
 			int i;
@@ -432,7 +432,7 @@ namespace Demo
  			ThreadNum=2;
 			if(sThread==null) 
 			{ 
-				sThread=new Thread(new ThreadStart(excuteproc)); 
+				sThread=new Thread(new ThreadStart(executeproc)); 
 				sThread.Start(); 
 			} 
 		}
@@ -442,7 +442,7 @@ namespace Demo
  			ThreadNum=1;
 			if(sThread==null) 
 			{ 
-				sThread=new Thread(new ThreadStart(excuteproc)); 
+				sThread=new Thread(new ThreadStart(executeproc)); 
 				sThread.Start(); 
 			}
 		}
@@ -453,7 +453,7 @@ namespace Demo
 			ThreadNum=3;
 			if(sThread==null) 
 			{ 
-				sThread=new Thread(new ThreadStart(excuteproc)); 
+				sThread=new Thread(new ThreadStart(executeproc)); 
 				sThread.Start(); 
 			}
 		}
@@ -470,7 +470,7 @@ namespace Demo
 			ThreadNum=4;
 			if(sThread==null) 
 			{ 
-				sThread=new Thread(new ThreadStart(excuteproc)); 
+				sThread=new Thread(new ThreadStart(executeproc)); 
 				sThread.Start(); 
 			}
 		}
@@ -480,7 +480,7 @@ namespace Demo
 			ThreadNum=5;
 			if(sThread==null) 
 			{ 
-				sThread=new Thread(new ThreadStart(excuteproc)); 
+				sThread=new Thread(new ThreadStart(executeproc)); 
 				sThread.Start();
 			} 
 		}
@@ -497,7 +497,7 @@ namespace Demo
 			ThreadNum=7;
 			if(sThread==null) 
 			{ 
-				sThread=new Thread(new ThreadStart(excuteproc)); 
+				sThread=new Thread(new ThreadStart(executeproc)); 
 				sThread.Start(); 
 			}
 		}
@@ -507,7 +507,7 @@ namespace Demo
 			ThreadNum=6;
 			if(sThread==null) 
 			{ 
-				sThread=new Thread(new ThreadStart(excuteproc)); 
+				sThread=new Thread(new ThreadStart(executeproc)); 
 				sThread.Start(); 
 			}
 		}
@@ -517,7 +517,7 @@ namespace Demo
  			ThreadNum=8;
 			if(sThread==null) 
 			{ 
-				sThread=new Thread(new ThreadStart(excuteproc)); 
+				sThread=new Thread(new ThreadStart(executeproc)); 
 				sThread.Start(); 
 			}
 		}

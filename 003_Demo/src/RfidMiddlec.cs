@@ -20,7 +20,7 @@ public class RfidMiddlec
 
 	private byte[] SndStr;
 
-	private byte[] Suppose;
+	private byte[] Scratch;
 
 	private int[] len;
 
@@ -31,7 +31,7 @@ public class RfidMiddlec
 	public RfidMiddlec()
 	{
 		this.SndStr = new byte[256];
-		this.Suppose = new byte[1024];
+		this.Scratch = new byte[1024];
 		this.len = new int[1];
 		this.ALower = new CommonLowerc();
 	}
@@ -115,9 +115,9 @@ public class RfidMiddlec
 		this.SndStr[2] = Mode;
 		this.SndStr[3] = SecNr;
 		this.len[0] = 4;
-		// Replies that nobody reads go into the 1024-byte scratch array Suppose, which is
+		// Replies that nobody reads go into the 1024-byte scratch array Scratch, which is
 		// overwritten on each such call.
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_halt()
@@ -125,7 +125,7 @@ public class RfidMiddlec
 		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Halt;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_Read(byte Adr, byte[] Data)
@@ -149,7 +149,7 @@ public class RfidMiddlec
 			this.SndStr[i + 3] = Data[i];
 		}
 		this.len[0] = 19;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_increment(byte Adr, long Value)
@@ -161,7 +161,7 @@ public class RfidMiddlec
 		// For example, 0x12345 becomes 45 23 01 00.
 		CovTool.UIntToByte((uint)Value, this.SndStr, 3);
 		this.len[0] = 7;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_decrement(byte Adr, long Value)
@@ -171,7 +171,7 @@ public class RfidMiddlec
 		this.SndStr[2] = Adr;
 		CovTool.UIntToByte((uint)Value, this.SndStr, 3);
 		this.len[0] = 7;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_restore(byte Adr)
@@ -180,7 +180,7 @@ public class RfidMiddlec
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Adr;
 		this.len[0] = 3;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_transfer(byte Adr)
@@ -189,7 +189,7 @@ public class RfidMiddlec
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Adr;
 		this.len[0] = 3;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_load_key(byte Mode, byte SecNr, byte[] Nkey)
@@ -203,7 +203,7 @@ public class RfidMiddlec
 			this.SndStr[i + 4] = Nkey[i];
 		}
 		this.len[0] = 10;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_reset(byte Msec)
@@ -212,7 +212,7 @@ public class RfidMiddlec
 		this.SndStr[1] = 1;
 		this.SndStr[2] = Msec;
 		this.len[0] = 3;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_get_info(byte[] Info)
@@ -228,7 +228,7 @@ public class RfidMiddlec
 		this.SndStr[0] = (byte)RFIDDriver.CommandCode.SetControlBit;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_clr_control_bit()
@@ -236,7 +236,7 @@ public class RfidMiddlec
 		this.SndStr[0] = (byte)RFIDDriver.CommandCode.ClrControlBit;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_set_config()
@@ -244,7 +244,7 @@ public class RfidMiddlec
 		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Config;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_check_write(byte[] Snr, byte Authenmode, byte Adr, byte[] Data)
@@ -264,7 +264,7 @@ public class RfidMiddlec
 			this.SndStr[i + 8] = Data[i];
 		}
 		this.len[0] = 24;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_buzzer(byte Frequence, byte Opentm, byte Closetm, byte Repcnt)
@@ -276,32 +276,32 @@ public class RfidMiddlec
 		this.SndStr[4] = Closetm;
 		this.SndStr[5] = Repcnt;
 		this.len[0] = 6;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
-	public byte mifs_read_E2(byte Adr, byte Lengthe, byte[] Data)
+	public byte mifs_read_E2(byte Adr, byte Length, byte[] Data)
 	{
 		this.SndStr[0] = (byte)RFIDDriver.CommandCode.ReadE2;
 		this.SndStr[1] = 2;
 		this.SndStr[2] = Adr;
-		this.SndStr[3] = Lengthe;
+		this.SndStr[3] = Length;
 		this.len[0] = 4;
 		return this.SendPackageA(32, this.SndStr, Data, this.len);
 	}
 
-	public byte mifs_write_E2(byte Adr, byte Lengthe, byte[] Data)
+	public byte mifs_write_E2(byte Adr, byte Length, byte[] Data)
 	{
 		this.SndStr[0] = (byte)RFIDDriver.CommandCode.WriteE2;
-		// Lengthe plus 2 wraps past 255. Any Lengthe above 20 makes len[0] exceed 22, so
+		// Length plus 2 wraps past 255. Any Length above 20 makes len[0] exceed 22, so
 		// SendPackage returns 1 without sending.
-		this.SndStr[1] = (byte)(Lengthe + 2);
+		this.SndStr[1] = (byte)(Length + 2);
 		this.SndStr[2] = Adr;
-		this.SndStr[3] = Lengthe;
-		for (int i = 0; i < Lengthe; i++)
+		this.SndStr[3] = Length;
+		for (int i = 0; i < Length; i++)
 		{
 			this.SndStr[i + 4] = Data[i];
 		}
-		this.len[0] = Lengthe + 4;
+		this.len[0] = Length + 4;
 		// The reply overwrites the caller's Data, and only if it fits in Data.
 		return this.SendPackageA(32, this.SndStr, Data, this.len);
 	}
@@ -311,7 +311,7 @@ public class RfidMiddlec
 		this.SndStr[0] = (byte)RFIDDriver.CommandCode.Close;
 		this.SndStr[1] = 0;
 		this.len[0] = 2;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_value(byte mode, byte Adr, long Value, byte Trans_Adr)
@@ -330,7 +330,7 @@ public class RfidMiddlec
 		this.SndStr[7] = (byte)(templong - this.SndStr[6] * 256L);
 		this.SndStr[8] = Trans_Adr;
 		this.len[0] = 9;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_Anticoll2(byte Encoll, byte Bcnt, byte[] SNR)
@@ -351,7 +351,7 @@ public class RfidMiddlec
 		this.SndStr[3] = SecNr;
 		this.SndStr[4] = KeyNr;
 		this.len[0] = 5;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_Authentication3(byte Mode, byte SecNr, byte[] Key)
@@ -365,7 +365,7 @@ public class RfidMiddlec
 			this.SndStr[4 + i] = Key[i];
 		}
 		this.len[0] = 10;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_Cascanticoll(byte Select_Code, byte Bcnt, byte[] SNR)
@@ -388,7 +388,7 @@ public class RfidMiddlec
 			this.SndStr[3 + i] = Snr[i];
 		}
 		this.len[0] = 7;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	/// <summary>
@@ -404,7 +404,7 @@ public class RfidMiddlec
 			this.SndStr[i + 3] = Data[i];
 		}
 		this.len[0] = 7;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_valueDebit(byte mode, byte Adr, long Value)
@@ -420,7 +420,7 @@ public class RfidMiddlec
 		this.SndStr[6] = (byte)(templong >> 8);
 		this.SndStr[7] = (byte)(templong - this.SndStr[6] * 256L);
 		this.len[0] = 8;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_write_reg(byte Reg, byte Value)
@@ -430,7 +430,7 @@ public class RfidMiddlec
 		this.SndStr[2] = Reg;
 		this.SndStr[3] = Value;
 		this.len[0] = 4;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte mifs_read_reg(byte Reg, byte[] Value)
@@ -451,7 +451,7 @@ public class RfidMiddlec
 			this.SndStr[i + 2] = psw[i];
 		}
 		this.len[0] = 10;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte quanotra_set_bosspass(byte[] psw)
@@ -461,7 +461,7 @@ public class RfidMiddlec
 		// The payload is the single byte of the password.
 		this.SndStr[2] = psw[0];
 		this.len[0] = 3;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte quanotra_psw_auth(byte Mode, byte SecNr, byte[] desCardno)
@@ -475,7 +475,7 @@ public class RfidMiddlec
 			this.SndStr[i + 4] = desCardno[i];
 		}
 		this.len[0] = 12;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 
 	public byte quanotra_auth_setkey(byte SecNr, byte[] desCardno)
@@ -488,7 +488,7 @@ public class RfidMiddlec
 			this.SndStr[i + 3] = desCardno[i];
 		}
 		this.len[0] = 11;
-		return this.SendPackageA(32, this.SndStr, this.Suppose, this.len);
+		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
 }
 }
