@@ -389,7 +389,7 @@ namespace Demo
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
-			this.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(192)), ((System.Byte)(255)), ((System.Byte)(192)));
+			this.BackColor = System.Drawing.Color.FromArgb(192, 255, 192);
 			this.ClientSize = new System.Drawing.Size(527, 619);
 			this.ControlBox = false;
 			this.Controls.Add(this.panel1);

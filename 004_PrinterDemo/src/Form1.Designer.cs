@@ -65,7 +65,7 @@ namespace PrinterDemo
             this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.AutoScroll = true;
-            this.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(192)))), ((int)(((byte)(255)))), ((int)(((byte)(192)))));
+            this.BackColor = System.Drawing.Color.FromArgb(192, 255, 192);
             this.ClientSize = new System.Drawing.Size(600, 800);
             this.ControlBox = false;
             this.Controls.Add(this.btPrint);

@@ -18,7 +18,7 @@ namespace PrinterDemo
         }
 
         private Bitmap PrnPage = null;
-        private int h = 0;
+        private int PageHeight = 0;
 
         private void DrawString(Graphics gr, string s, string fname, Brush br, ref int y)
         {
@@ -129,7 +129,7 @@ namespace PrinterDemo
             pictureBox1.Width = QuanotraPrinter.Width;
 
             //画打印
-            h = DrawPrinterPage();
+            PageHeight = DrawPrinterPage();
 
             pictureBox1.Image = PrnPage;
             pictureBox1.Invalidate();
@@ -144,7 +144,7 @@ namespace PrinterDemo
         private void btPrint_Click(object sender, EventArgs e)
         {
             //打印指定位图
-            QuanotraPrinter.BmpToPrinter(h);
+            QuanotraPrinter.BmpToPrinter(PageHeight);
 
             //走纸切纸
             if (QuanotraPrinter.HaveCutter == true)
