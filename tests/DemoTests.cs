@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>003_Demo's Form1 against the iButton, card swipe, buzzer and card reader stand-ins.</summary>
+    /// <summary>Demo's Form1 against the iButton, card swipe, buzzer and card reader stand-ins.</summary>
     public class DemoTests
     {
         Demo.Form1 f;

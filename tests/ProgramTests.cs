@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002_CusTouchTest, 004_PrinterDemo and 005_SMPDemo, driven through their forms.</summary>
+    /// <summary>CusTouchTest, PrinterDemo and SMPDemo, driven through their forms.</summary>
     public class ProgramTests
     {
         static void SetCutter(int on)
