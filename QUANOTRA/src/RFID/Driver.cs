@@ -221,7 +221,7 @@ namespace QUANOTRA.RFID
       UseDefaultKey = dk;
     }
     private int p_NewValue = 0;
-    private bool GetOldValue=false;
+    private bool GotOldValue=false;
     private int p_OldValue = 0;
     
     private CardResult p_CardResult;
@@ -236,7 +236,7 @@ namespace QUANOTRA.RFID
       get { return p_CardResult; }
     }
 
-    private bool p_GetAccess = false;
+    private bool p_GotAccess = false;
     private byte[] AccessBlock = new byte[16];
 		private byte AccessMode;
   	private bool UseDefaultKey;
@@ -404,10 +404,10 @@ namespace QUANOTRA.RFID
   
       switch (JobStep) {
         case JobMode.AccessMode:
-          // The access rights are read once per card pass. After ReadRight sets p_GetAccess,
+          // The access rights are read once per card pass. After ReadRight sets p_GotAccess,
           // JobStep becomes WriteBlock, so this case is not reached again until Start clears the
           // flag and sets JobStep back.
-          if (!p_GetAccess)
+          if (!p_GotAccess)
           {
             WorkStep = JobStatus.GetRight;
             bRet = true;
@@ -416,7 +416,7 @@ namespace QUANOTRA.RFID
         case JobMode.IncValue:
           // An increment or decrement first reads the old value through the GetValue state. That
           // keeps OldValue and NewValue consistent with the card.
-          if(!GetOldValue)
+          if(!GotOldValue)
           {
             WorkStep = JobStatus.GetValue;
             return true;
@@ -431,7 +431,7 @@ namespace QUANOTRA.RFID
           bRet = true;
           break;
         case JobMode.DecValue:
-          if (!GetOldValue)
+          if (!GotOldValue)
           {
             WorkStep = JobStatus.GetValue;
             return true;
@@ -546,7 +546,7 @@ namespace QUANOTRA.RFID
         ShowDebug("Read Error! return code " + rc.ToString() + "\r\n");
         return false;
       }
-      p_GetAccess = true;
+      p_GotAccess = true;
       MakeAccessBlock();
       // Turns the AccessMode job into a write. Mifs_Write still checks Job, which keeps
       // AccessMode, so the data it sends comes from AccessBlock rather than WriteBuffer.
@@ -646,8 +646,8 @@ namespace QUANOTRA.RFID
 				Buzzer.SoundOut(RFIDReady);
 				WorkStep = JobStatus.WaitCard;
                 Success = false;
-                GetOldValue = false;
-				p_GetAccess=false;
+                GotOldValue = false;
+				p_GotAccess=false;
                 p_CardResult = CardResult.OK;
 				break;
 			case JobStatus.WaitCard:
@@ -690,7 +690,7 @@ namespace QUANOTRA.RFID
                 if (ReadCard(ref p_OldValue))
                 {
                   ShowLog("Card old value is " + p_OldValue + "\r\n");
-                  GetOldValue=true;
+                  GotOldValue=true;
                   WorkStep = JobStatus.AuthOK;
                   break;
                 }
