@@ -442,7 +442,7 @@ public class RfidMiddlec
 		return this.SendPackageA(32, this.SndStr, Value, this.len);
 	}
 
-	public byte quanotra_set_compass(byte[] psw)
+	public byte quanotra_set_compsw(byte[] psw)
 	{
 		this.SndStr[0] = 176;
 		this.SndStr[1] = 8;

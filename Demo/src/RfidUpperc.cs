@@ -64,7 +64,7 @@ public class RfidUpperc
 	public int quanotra_set_compsw(byte[] psw)
 	{
 		if (!this.Active()) return -1;
-		return this.middle.quanotra_set_compass(psw) == 0 ? 0 : CardFail;
+		return this.middle.quanotra_set_compsw(psw) == 0 ? 0 : CardFail;
 	}
 
 	public int InitializeCard(byte[] sAuthKey)
