@@ -133,11 +133,10 @@ namespace QUANOTRA.Printer
         {
             int cnt = 0;
             byte[] buf = new byte[4];
-            byte[] wb = null;
 
             CovTool.IntToByte(feed, buf, 0);
 
-            return Printer.IOControl((int)PRN_IOCTRL.FEED, buf, buf.Length, wb, 0, ref cnt);
+            return Printer.IOControl((int)PRN_IOCTRL.FEED, buf, buf.Length, null, 0, ref cnt);
         }
 
         public static bool LineFeed(int feed)
