@@ -115,7 +115,7 @@ public class RfidMiddlec
 		this.SndStr[2] = Mode;
 		this.SndStr[3] = SecNr;
 		this.len[0] = 4;
-		// Replies that nobody reads go into the 1024-byte scratch array Scratch, which is
+		// Replies that nobody reads go into the 1024-byte array Scratch, which is
 		// overwritten on each such call.
 		return this.SendPackageA(32, this.SndStr, this.Scratch, this.len);
 	}
